@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Web.Services;
 
 using SelsaRo.AIF.MOM.Common.WSBase;
-using SelsaRo.AIF.MOM.Common.Message;
 using SelsaRo.AIF.MOM.Common.DB;
 using SelsaRo.AIF.MOM.Common.MessageObjectModel;
 

@@ -16,10 +16,6 @@ using System.Text;
 using SelsaRo.AIF.MOM;
 using SelsaRo.AIF.MOM.Common;
 using SelsaRo.AIF.MOM.Common.WSBase;
-using SelsaRo.AIF.MOM.Interface;
-using SelsaRo.AIF.MOM.Interface.Share;
-using SelsaRo.AIF.MOM.ConditionExpressionsFilter;
-using SelsaRo.AIF.MOM.FanIn;
 
 
 namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
@@ -39,11 +35,6 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
         
 
         #region 生成注册SQL
-
-        private static string EscapeSqlLiteral(string sValue)
-        {
-            return sValue == null ? null : sValue.Replace("'", "''");
-        }
 
         public string CreateAppTagInterfaceSQL(bool bCustomize,bool bPlugin, 
                                                 string entityTag,string entityName,AppTypeLayer appTypeTopLayer,

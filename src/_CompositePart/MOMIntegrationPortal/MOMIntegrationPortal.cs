@@ -7,21 +7,12 @@ using System.Security.Cryptography;
 using SelsaRo.AIF.MOM.Common.DB;
 using SelsaRo.AIF.MOM.Common.Log;
 using SelsaRo.AIF.MOM.Common.WSBase;
-using SelsaRo.AIF.MOM.Common.Message;
-using SelsaRo.AIF.MOM.Common.Consts;
 using SelsaRo.AIF.MOM.Common.Error;
-using SelsaRo.AIF.MOM.Common.PerformanceCounter;
 
 namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 {
 	public partial class MOMIntegrationPortal : WebServiceBase,IMOMIntegrationPortal,IMOMBaseSetting,ISystemIntegration
 	{
-		private static string EscapeSqlLiteral(string sValue)
-		{
-			if(sValue==null)
-				return null;
-			return sValue.Replace("'","''");
-		}
 
 		[System.Web.Services.WebMethod()]
 		public bool ModifyMsgFilter(int iMsgFilterID,string sFilterName,string sRuntimeInvokingInfo,string sDesigntimeInvokingInfo,string sDes,string sSessionID)

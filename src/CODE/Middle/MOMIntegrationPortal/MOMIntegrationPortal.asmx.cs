@@ -8,13 +8,8 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
     using SelsaRo.AIF.MOM.Common;
     using SelsaRo.AIF.MOM.Common.DB;
     using SelsaRo.AIF.MOM.Common.Error;
-    using SelsaRo.AIF.MOM.Common.HeadObjectModel;
-    using SelsaRo.AIF.MOM.Common.Message;
     using SelsaRo.AIF.MOM.Common.MessageObjectModel;
-    using SelsaRo.AIF.MOM.Common.Protocol;
     using SelsaRo.AIF.MOM.Common.WSBase;
-    using SelsaRo.AIF.MOM.MOMIntegrationPortal.WebReference;
-    using SelsaRo.AIF.Server.BaseDataProvider;
 
     /// <summary>
     /// MOMIntegrationPortal 的摘要说明

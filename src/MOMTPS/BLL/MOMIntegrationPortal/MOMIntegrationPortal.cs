@@ -353,6 +353,43 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 		}
 
 		[WebMethod]
+		public bool DeleteMsgFilterForIB(int iMsgFilterID , string sSessionID)
+		{
+			if(!__bInit)
+				return false;
+			if(iMsgFilterID<=0)
+			{
+				SetError(sSessionID, "DeleteMsgFilterForIB", "iMsgFilterID不能为负值");
+				return false;
+			}
+
+			SqlConnection cn = new SqlConnection(__sDbConStr);
+			try
+			{
+				String sSQL = "DELETE FROM IB_MsgFilter WHERE ID=" + iMsgFilterID.ToString();
+				SelsaRo.AIF.MOM.Common.DB.DbUtility oDbUtility = new SelsaRo.AIF.MOM.Common.DB.DbUtility(cn, __log);
+				int iRet = oDbUtility.ExecuteNonQueryAndCloseConnection(sSQL);
+				if(iRet <= 0)
+				{
+					SetError(sSessionID, "DeleteMsgFilterForIB", "没有该记录");
+					return false;
+				}
+				return true;
+			}
+			catch(Exception e)
+			{
+				SetError(sSessionID , "DeleteMsgFilterForIB" , e.Message.ToString());
+				__log.WriteDebug(e.StackTrace+e.Message);
+				return false;
+			}
+			finally
+			{
+				if(cn.State==ConnectionState.Open)
+					cn.Close();
+			}
+		}
+
+		[WebMethod]
         public int AppendMsgTypeForIB(bool bCustomize, string sMsgType, string sFriendName, string sSchema, string sExtendProperties, int iAppTypeID, int iMsgCategoryID, int iMsgFilterID, string sDes, string sSessionID)
 		{
 			if(!__bInit)
@@ -630,7 +667,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 					}
 				}
 
-                if (String.IsNullOrEmpty(sDes.Trim())) sDes = "";
+                if (sDes == null || String.IsNullOrEmpty(sDes.Trim())) sDes = "";
 				if (sSetFields.Trim()==String.Empty)
 				{
 					sSetFields += "Description='" + sDes.Replace("'", "''") + "'";
@@ -783,8 +820,8 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			SqlConnection cn=new SqlConnection(__sDbConStr);
 			try
 			{
-				string sSQL = string.Format("INSERT INTO IB_AppTag(AppTag,FriendName,AppTypeID,Customize) VALUES('{0}','{1}',{2},{3});SELECT @@identity"
-                    , sAppTag.Replace("'", "''") , sFriendName.Replace("'", "''") , iAppTypeID , (bCustomize ? "1" : "0"));
+				string sSQL = string.Format("INSERT INTO IB_AppTag(AppTag,FriendName,AppTypeID,Customize,Description) VALUES('{0}','{1}',{2},{3},'{4}');SELECT @@identity"
+                    , sAppTag.Replace("'", "''") , sFriendName.Replace("'", "''") , iAppTypeID , (bCustomize ? "1" : "0"), (sDes ?? "").Replace("'", "''"));
 				SelsaRo.AIF.MOM.Common.DB.DbUtility oDbUtility = new SelsaRo.AIF.MOM.Common.DB.DbUtility(cn, __log);
 				DataTable retTable = oDbUtility.GetDataAndKeepConnection(sSQL);
 				if(retTable.Rows.Count>0)

@@ -590,11 +590,6 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             return "";
         }
 
-        private static string EscapeSqlLiteral(string value)
-        {
-            return value == null ? null : value.Replace("'", "''");
-        }
-
         public string CreateMsgTypeSQL(bool bCustomize, string msgTypeCategory, string entityTag, string entityName, AppTypeLayer appTypeTopLayer, string msgType, string msgTypeName, int msgTypeID, string sSessionID)
         {
             SqlConnection con = new SqlConnection(__sDbConStr);

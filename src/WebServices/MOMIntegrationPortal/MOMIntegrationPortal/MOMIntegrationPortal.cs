@@ -4,14 +4,10 @@ using System.Web.Services;
 using System.Resources;
 using System.Data;
 using System.Data.SqlClient;
-using SelsaRo.AIF.MOM.Common.Xml;
 using SelsaRo.AIF.MOM.Common.DB;
 using SelsaRo.AIF.MOM.Common.Error;
 using SelsaRo.AIF.MOM.Common.WSBase;
-using SelsaRo.AIF.MOM.Common.MimeObjectModel;
 using SelsaRo.AIF.MOM.Engine.DAC;
-using SelsaRo.AIF.MOM.Integration.WSVariation;
-using SelsaRo.AIF.MOM.Integration.WSInterface;
 
 namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 {
@@ -140,7 +136,20 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 		[WebMethod]
 		public bool UpdataMOMSrvConfiguration(string sXmlConfig, string sSessionID)
 		{
-			return false;
+			if(!__bInit) return false;
+			try
+			{
+				System.Xml.XmlDocument xmlConfig = new System.Xml.XmlDocument();
+				xmlConfig.LoadXml(sXmlConfig);
+				xmlConfig.Save(__sCfgFile);
+				return true;
+			}
+			catch(Exception ex)
+			{
+				base.SetError(sSessionID,"UpdataMOMSrvConfiguration",ex.Message.ToString());
+				__log.WriteDebug(ex.StackTrace+ex.Message);
+				return false;
+			}
 		}
 
 		//描述：带开放的服务
@@ -148,7 +157,17 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 		[WebMethod]
 		public string GetMOMSrvConfiguration(string sSessionID)
 		{
-			return null;
+			if(!__bInit) return null;
+			try
+			{
+				return System.IO.File.ReadAllText(__sCfgFile);
+			}
+			catch(Exception ex)
+			{
+				base.SetError(sSessionID,"GetMOMSrvConfiguration",ex.Message.ToString());
+				__log.WriteDebug(ex.StackTrace+ex.Message);
+				return null;
+			}
 		}
 		
 //消息类型管理
@@ -215,6 +234,17 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 					else
 					{
 						sRValue = sRValue+",MsgTypeCategoryID="+iMsgTypeCategoryID.ToString();
+					}
+				}
+				if(iMsgFilterID > 0)
+				{
+					if(sRValue.Trim()== string.Empty)
+					{
+						sRValue = sRValue+"MsgFilterID="+iMsgFilterID.ToString();
+					}
+					else
+					{
+						sRValue = sRValue+",MsgFilterID="+iMsgFilterID.ToString();
 					}
 				}
 				if(sRValue.Trim()=="")

@@ -6,9 +6,7 @@ using System.Web.Services;
 using System.Web.Configuration;
 
 using SelsaRo.AIF.MOM.Common.WSBase;
-using SelsaRo.AIF.MOM.GroupManngementPortal.LogWriter;
 using SelsaRo.AIF.MOM.MOMIntegrationPortal;
-using SelsaRo.AIF.MOM.MOMEngineDAC;
 using SelsaRo.AIF.MOM.Common.MessageObjectModel;
 using SelsaRo.AIF.MOM.Common.Error;
 using SelsaRo.AIF.MOM.Common.DB;
@@ -628,6 +626,114 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 		}
 
         /// <summary>
+        /// 添加消息通道,参数同ModifyMsgChannelForIB;有外部连接时使用外部连接和事务
+        /// </summary>
+        /// <returns>成功返回true,失败返回false,检查SetError消息</returns>
+        [WebMethod]
+		public bool AppendMsgChannelForIB(string sMsgChannelID, string sChannelName,
+			int iOriginAppSys, int iOriginAppType, int iOriginAppTag, int iOriginMsgType,
+			int iTargetAppSys, int iTargetAppType, int iTargetAppTag, int iTargetMsgType,
+			bool bIsSubscription, bool bIsResponse, int iMsgFilterID,
+			string sFilterExpression, string sChannelProcessors,
+			string sEndPointID, string sResponseChannelID, string sExtendProperties, string sDes,
+            string sSessionID)
+		{
+			if(!__bInit)
+			{
+				return false;
+			}
+			if(sMsgChannelID == null || sMsgChannelID.Trim() == string.Empty)
+			{
+				SetError(sSessionID, "AppendMsgChannelForIB", "sMsgChannelID不能为空");
+				return false;
+			}
+			if(sChannelName == null || sChannelName.Trim() == string.Empty)
+			{
+				SetError(sSessionID, "AppendMsgChannelForIB", "sChannelName不能为空");
+				return false;
+			}
+			if(iOriginAppSys <= 0)
+			{
+				SetError(sSessionID, "AppendMsgChannelForIB", "iOriginAppSys不能为空");
+				return false;
+			}
+			if(iTargetAppSys <= 0)
+			{
+				SetError(sSessionID, "AppendMsgChannelForIB", "iTargetAppSys不能为空");
+				return false;
+			}
+			if(iTargetAppType <= 0)
+			{
+				SetError(sSessionID, "AppendMsgChannelForIB", "iTargetAppType不能为空");
+				return false;
+			}
+			if(sFilterExpression == null)
+			{
+				sFilterExpression = "";
+			}
+			if(sChannelProcessors == null)
+			{
+				sChannelProcessors = "";
+			}
+            SqlConnection conn = GetDBConnection();
+			try
+			{
+				string sSQL = "INSERT INTO IB_MsgChannel" +
+					"(ID,ChannelName,OriginAppSys,OriginAppType,OriginAppTag,OriginMsgType,TargetAppSys,TargetAppType,TargetAppTag,TargetMsgType" +
+					",IsSubscription,IsResponse,MsgFilterID,FilterExpression,ChannelProcessors,EndPointID,ResponseChannelID,ExtendProperties,IsTemplate,Description)" +
+					" VALUES(@ID,'{0}',{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11},@FE,@CP,'{12}','{13}','{14}',0,'{15}')";
+				sSQL = string.Format(sSQL, EscapeSqlLiteral(sChannelName),
+					iOriginAppSys, iOriginAppType, iOriginAppTag, iOriginMsgType,
+					iTargetAppSys, iTargetAppType, iTargetAppTag, iTargetMsgType,
+					bIsSubscription ? "1" : "0", bIsResponse ? "1" : "0", iMsgFilterID,
+					EscapeSqlLiteral(sEndPointID), EscapeSqlLiteral(sResponseChannelID), EscapeSqlLiteral(sExtendProperties), EscapeSqlLiteral(sDes));
+				SqlCommand cmd = new SqlCommand(sSQL, conn);
+				cmd.Parameters.Add("@ID", SqlDbType.NVarChar, 50);
+				cmd.Parameters.Add("@FE", SqlDbType.NText, sFilterExpression.Length);
+				cmd.Parameters.Add("@CP", SqlDbType.NText, sChannelProcessors.Length);
+				cmd.Parameters["@ID"].Value = sMsgChannelID;
+				cmd.Parameters["@FE"].Value = sFilterExpression;
+				cmd.Parameters["@CP"].Value = sChannelProcessors;
+				if(_momDBTrans != null)                          //重复使用外部MOM数据库事务优先原则
+					cmd.Transaction = _momDBTrans;
+				else if(conn.State == ConnectionState.Closed)    //自己开启连接
+					conn.Open();
+				cmd.ExecuteNonQuery();
+				return true;
+			}
+			catch(SqlException e)
+			{
+				if(IsExternalDBConnection) throw e;
+
+				if(e.Number == SQLErrorCodes.UNIQUE)
+				{
+					SetError(sSessionID, "AppendMsgChannelForIB", "不能输入重复的通道名");
+				}
+				else
+				{
+					SetError(sSessionID, "AppendMsgChannelForIB", e.Message.ToString());
+				}
+				__log.WriteDebug(e.StackTrace + e.Message);
+				return false;
+			}
+			catch(Exception er)
+			{
+				if(IsExternalDBConnection) throw er;
+
+				SetError(sSessionID, "AppendMsgChannelForIB", er.Message.ToString());
+				__log.WriteDebug(er.StackTrace + er.Message);
+				return false;
+			}
+			finally
+			{
+				if(!IsExternalDBConnection && conn.State == ConnectionState.Open)
+				{
+					conn.Close();
+				}
+			}
+		}
+
+        /// <summary>
         /// 修改指定消息通道 (接口单元测试未通过,修改于2006-08-17)
         /// </summary>
         /// <param name="sMsgChannelID">不能为NULL or ""</param>
@@ -953,6 +1059,53 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 		}
 
+        /// <summary>
+        /// 启用或停用消息通道
+        /// </summary>
+        /// <param name="sMsgChannelID">通道ID</param>
+        /// <param name="bEnabled">true启用,false停用</param>
+        /// <param name="sSessionID"></param>
+        /// <returns>有通道被修改时返回true,否则返回false,检查SetError消息</returns>
+        [WebMethod]
+		public bool EnabledMsgChannelForIB(string sMsgChannelID, bool bEnabled, string sSessionID)
+		{
+			if(!__bInit)
+			{
+				return false;
+			}
+			if(sMsgChannelID == null || sMsgChannelID.Length == 0)
+			{
+				SetError(sSessionID, "EnabledMsgChannelForIB", "sMsgChannelID不能为空");
+				return false;
+			}
+            SqlConnection conn = new SqlConnection(__sDbConStr);
+			try
+			{
+				string sSQL = "UPDATE IB_MsgChannel SET Enabled=" + (bEnabled ? "1" : "0") + " WHERE ID='" + EscapeSqlLiteral(sMsgChannelID) + "'";
+                DbUtility dbUtility = new DbUtility(conn, __log);
+                int iRet = dbUtility.ExecuteNonQueryAndCloseConnection(sSQL);
+				if(iRet <= 0)
+				{
+					SetError(sSessionID, "EnabledMsgChannelForIB", "没有该记录");
+					return false;
+				}
+				return true;
+			}
+			catch(Exception er)
+			{
+				SetError(sSessionID, "EnabledMsgChannelForIB", er.Message.ToString());
+				__log.WriteDebug(er.StackTrace + er.Message);
+				return false;
+			}
+			finally
+			{
+				if(conn.State == ConnectionState.Open)
+				{
+					conn.Close();
+				}
+			}
+		}
+
 		private bool CheckUniqueForIB(int iOriginAppSys, 
 			int iOriginAppType, 
 			int iOriginAppTag, 
@@ -1003,15 +1156,6 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 		}
 
-        /// <summary>
-        /// 转义SQL字符串常量中的单引号
-        /// </summary>
-        /// <param name="sValue">要写入SQL字符串常量的值</param>
-        /// <returns>转义后的值,null仍返回null</returns>
-        private static string EscapeSqlLiteral(string sValue)
-        {
-            return sValue == null ? null : sValue.Replace("'", "''");
-        }
 		#endregion
 	}
 }
