@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="SelsaRo.AIF.MOM.MOMIntegrationPortal.MOMIntegrationPortal, SelsaRo.AIF.MOM.MOMIntegrationPortal" %>
