@@ -23,9 +23,12 @@ namespace SelsaRo.AIF.MOM.Common.MessageObjectModel
 			__bValidate = true;
 		}
 
+		/// <summary>
+		/// 消息的XML;未标记为有效的消息返回null
+		/// </summary>
 		public string ToXml()
 		{
-			return __xmlMsg.OuterXml;
+			return __bValidate ? __xmlMsg.OuterXml : null;
 		}
 	}
 }

@@ -12,8 +12,7 @@ namespace SelsaRo.AIF.MOM.Engine.DAC
 	/// </summary>
 	public class MsgDBHelper
 	{
-		//IB_PubMsg.State:发布中,已终止发布
-		private const int PUBLISHING = 0;
+		//IB_PubMsg.State:0发布中,1已终止发布
 		private const int TERMINATED = 1;
 
 		private LogWriter __log;

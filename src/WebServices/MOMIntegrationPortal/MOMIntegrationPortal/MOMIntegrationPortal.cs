@@ -152,7 +152,6 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 		}
 
-		//描述：带开放的服务
 		//		获取SI服务器的配置信息。
 		[WebMethod]
 		public string GetMOMSrvConfiguration(string sSessionID)
