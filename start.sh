@@ -32,6 +32,7 @@ http {
       include /etc/nginx/fastcgi_params;
       fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
       fastcgi_param PATH_INFO \$fastcgi_path_info;
+      fastcgi_request_buffering off; fastcgi_max_temp_file_size 0;
       fastcgi_pass 127.0.0.1:9000; } }
 }
 CONF

@@ -194,8 +194,9 @@ CREATE TABLE IB_AppTag_MsgType (
 	PRIMARY KEY (AppTagID, MsgTypeID)
 )
 GO
+-- an end point inserted without an ID (CreateAppTagInterfaceSQL's script) gets a new GUID
 CREATE TABLE IB_EndPoint (
-	ID nvarchar(50) NOT NULL PRIMARY KEY,
+	ID nvarchar(50) NOT NULL PRIMARY KEY DEFAULT NEWID(),
 	Address nvarchar(255) NULL,
 	ProtocolID nvarchar(50) NULL,
 	ProtocolParams ntext NULL,

@@ -340,6 +340,8 @@ class Session
         if (top.Success) sql = top.Groups[1].Value + sql.Substring(top.Length) + " LIMIT " + top.Groups[2].Value;
         // schema: an int IDENTITY(1,1) key is SQLite's auto-increment row ID
         sql = Regex.Replace(sql, @"\bint\s+IDENTITY\s*\(\s*1\s*,\s*1\s*\)\s+(NOT\s+NULL\s+)?PRIMARY\s+KEY", "INTEGER PRIMARY KEY AUTOINCREMENT", RegexOptions.IgnoreCase);
+        // schema: DEFAULT NEWID() is a new GUID as text, as SQL Server writes it (XXXXXXXX-XXXX-XXXX-XXXX-XXXXXXXXXXXX)
+        sql = Regex.Replace(sql, @"\bDEFAULT\s+NEWID\s*\(\s*\)", "DEFAULT (hex(randomblob(4))||'-'||hex(randomblob(2))||'-'||hex(randomblob(2))||'-'||hex(randomblob(2))||'-'||hex(randomblob(6)))", RegexOptions.IgnoreCase);
         return sql;
     }
 

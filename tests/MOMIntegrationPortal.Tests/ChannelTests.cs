@@ -140,11 +140,15 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal.Tests
 			Subscribe(id, o, t, Code("WF"), "");
 			int wfMsgType = (int)Channel(id)["TargetMsgType"];
 			Subscribe(kept, o, t, t.MsgType, "");
+			string oneLevel = Code("CH");
+			Assert.True(p.AppendMsgChannelForIB(oneLevel, Code("通道"), o.AppSysID, -1, -1, -1, t.AppSysID, t.AppTypeID, t.AppTagID, t.MsgTypeID,
+				true, false, -1, "", "", t.EndPoint, "", "", "", s), Err("AppendMsgChannelForIB"));
 			p.ExecuteNonQuery("DELETE FROM IB_AppTag_MsgType WHERE MsgTypeID=" + wfMsgType, s);
 			Assert.True(p.DeleteMsgTypeForIB(wfMsgType, s));
 			Assert.True(p.CleanInvalidChannels(s));
 			Assert.Null(p.GetMsgChannelForIB(id, s));
 			Assert.NotNull(p.GetMsgChannelForIB(kept, s));
+			Assert.NotNull(p.GetMsgChannelForIB(oneLevel, s));
 			string wf = Code("WF"), other = Code("SUB");
 			Subscribe(other, o, t, wf, "");
 			p.DeleteMsgChannelForIB(other, s);

@@ -1,5 +1,6 @@
 using System.Data.SqlClient;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace SelsaRo.AIF.MOM.MOMIntegrationPortal.Tests
@@ -52,6 +53,11 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal.Tests
 			Assert.Contains("'it''s'", tagScript);
 			Assert.Contains("where MsgType='" + a.MsgType + "' and AppTypeID=@AppTypeID", tagScript);
 			Assert.EndsWith("go \r\n", tagScript);
+			string endPointInsert = Regex.Match(tagScript, @"insert into IB_EndPoint\(.*?\)\s*values\(.*?@AppTagID\)").Value;
+			string tag = Code("TAG");
+			int tagID = p.AppendAppTagForIB(false, tag, tag, "", a.AppTypeID, "", s);
+			Assert.True(p.ExecuteNonQuery(endPointInsert.Replace("@AppTagID", tagID.ToString()), s), Err("ExecuteNonQuery"));
+			Assert.NotEqual("", Scalar("SELECT ID FROM IB_EndPoint WHERE AppTagID=" + tagID));
 			Assert.Equal("", p.CreateMsgTypeSQL(true, "指令消息", a.Entity, "实体", layers, a.MsgType, "消息", a.MsgTypeID, s));
 			Assert.Equal("指令消息不能导出脚本.", Err("CreateMsgTypeSQL"));
 			p.DeleteMsgTypeAndAppTagRelationForIB(a.AppTagID, a.MsgTypeID, s);

@@ -27,7 +27,7 @@ namespace SelsaRo.AIF.MOM.Engine.DAC
 		{
 			string sSQL = "DELETE FROM IB_MsgChannel WHERE ID NOT IN (SELECT MsgChannelID FROM IB_PubMsg) AND ("
 				+ "OriginAppSys NOT IN (SELECT ID FROM IB_AppSys) OR TargetAppSys NOT IN (SELECT ID FROM IB_AppSys)"
-				+ " OR OriginAppType NOT IN (SELECT ID FROM IB_AppType) OR TargetAppType NOT IN (SELECT ID FROM IB_AppType)"
+				+ " OR (OriginAppType>0 AND OriginAppType NOT IN (SELECT ID FROM IB_AppType)) OR (TargetAppType>0 AND TargetAppType NOT IN (SELECT ID FROM IB_AppType))"
 				+ " OR (OriginAppTag>0 AND OriginAppTag NOT IN (SELECT ID FROM IB_AppTag)) OR (TargetAppTag>0 AND TargetAppTag NOT IN (SELECT ID FROM IB_AppTag))"
 				+ " OR (OriginMsgType>0 AND OriginMsgType NOT IN (SELECT ID FROM IB_MsgType)) OR (TargetMsgType>0 AND TargetMsgType NOT IN (SELECT ID FROM IB_MsgType)))";
 			SqlConnection con = new SqlConnection(__sDbConStr);
