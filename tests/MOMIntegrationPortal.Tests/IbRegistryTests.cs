@@ -19,6 +19,18 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal.Tests
 			Assert.Equal("用友系统", row["AppSysName"]);
 			Assert.Equal(-1, p.AppendIBEntity(tag, "x", "x", "x", "", out appSys, "", s));
 			Assert.Equal("不能输入重复的代码", Err("AppendIBEntity"));
+			// where the application system code is unique, a failed second insert takes the entity back with it
+			p.ExecuteNonQuery("CREATE UNIQUE INDEX IX_IB_AppSys_AppSystem ON IB_AppSys(AppSystem)", s);
+			try
+			{
+				string other = Code("ENT");
+				Assert.Equal(-1, p.AppendIBEntity(other, "x", tag + "SYS", "x", "", out appSys, "", s));
+				Assert.Equal(0, Scalar("SELECT COUNT(*) FROM IB_Entities WHERE EntityTag='" + other + "'"));
+			}
+			finally
+			{
+				p.ExecuteNonQuery("DROP INDEX IX_IB_AppSys_AppSystem", s);
+			}
 			Assert.True(p.ModifyIBEntity(id, "", "用友U8", null, "d", s));
 			Assert.True(p.DeleteIBEntity(id, s), Err("DeleteIBEntity"));
 			Assert.Equal(0, Scalar("SELECT COUNT(*) FROM IB_AppSys WHERE EntityID=" + id));
@@ -104,6 +116,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal.Tests
 			Assert.True(p.ExecuteNonQuery("INSERT INTO IB_MsgFilter(FilterName) VALUES('XPathFilter')", s));
 			int filter = (int)Scalar("SELECT MAX(ID) FROM IB_MsgFilter");
 			Assert.True(p.ModifyMsgTypeForIB(false, a.MsgTypeID, "", "", "", null, "", filter, 0, 0, s));
+			Assert.False(p.DeleteMsgFilterForMsgTypeForIB(a.MsgTypeID, filter + 1, s));
+			Assert.Equal("没有该记录", Err("DeleteMsgFilterForMsgTypeForIB"));
+			Assert.Equal(filter, Scalar("SELECT MsgFilterID FROM IB_MsgType WHERE ID=" + a.MsgTypeID));
 			Assert.True(p.DeleteMsgFilterForMsgTypeForIB(a.MsgTypeID, filter, s), Err("DeleteMsgFilterForMsgTypeForIB"));
 			Assert.Equal(-1, Scalar("SELECT MsgFilterID FROM IB_MsgType WHERE ID=" + a.MsgTypeID));
 			Assert.Equal(0, Scalar("SELECT COUNT(*) FROM IB_MsgFilter WHERE ID=" + filter));

@@ -91,6 +91,11 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal.Tests
 			Assert.Equal("<s/>", row["MsgSchema"]);
 			Assert.Equal(p.GetMsgFilter(filter, s).Tables[0].Rows[0]["FilterName"], row["FilterName"]);
 			Assert.Equal("<dt/>", Rows(p.GetMsgFilterWithMsgTypeID(msg, s))[0]["DesigntimeInvokingInfo"]);
+			Assert.True(p.ModifyMsgType(msg, "", "", "<only/>", "", 0, 0, 0, s), Err("ModifyMsgType"));
+			Assert.Equal("<only/>", p.GetMsgSchema(msg, s));
+			Assert.False(p.DeleteMsgFilterForMsgType(msg, filter + 1, s));
+			Assert.Equal("没有该记录", Err("DeleteMsgFilterForMsgType"));
+			Assert.Equal(filter, Scalar("SELECT MsgFilterID FROM MOM_MsgType WHERE ID=" + msg));
 			Assert.True(p.DeleteMsgFilterForMsgType(msg, filter, s));
 			Assert.Equal(-1, Scalar("SELECT MsgFilterID FROM MOM_MsgType WHERE ID=" + msg));
 			Assert.Null(p.GetMsgFilter(filter, s));

@@ -11,6 +11,7 @@ namespace SelsaRo.AIF.MOM.Common.DB
 	public class DbUtility
 	{
 		private SqlConnection __oConnection;
+		private SqlTransaction __oTransaction;
 
 		public DbUtility(SqlConnection oConnection, LogWriter log)
 		{
@@ -35,11 +36,21 @@ namespace SelsaRo.AIF.MOM.Common.DB
 			}
 		}
 
+		/// <summary>
+		/// 在连接上开始一个事务,此后的语句都在该事务中执行
+		/// </summary>
+		public SqlTransaction BeginTransaction()
+		{
+			Open();
+			__oTransaction = __oConnection.BeginTransaction();
+			return __oTransaction;
+		}
+
 		public DataTable GetDataAndKeepConnection(string sSQL)
 		{
 			Open();
 			DataTable dt = new DataTable();
-			new SqlDataAdapter(new SqlCommand(sSQL, __oConnection)).Fill(dt);
+			new SqlDataAdapter(new SqlCommand(sSQL, __oConnection, __oTransaction)).Fill(dt);
 			return dt;
 		}
 
@@ -58,7 +69,7 @@ namespace SelsaRo.AIF.MOM.Common.DB
 		public int ExecuteNonQueryAndKeepConnection(string sSQL)
 		{
 			Open();
-			return new SqlCommand(sSQL, __oConnection).ExecuteNonQuery();
+			return new SqlCommand(sSQL, __oConnection, __oTransaction).ExecuteNonQuery();
 		}
 
 		public int ExecuteNonQueryAndCloseConnection(string sSQL)

@@ -389,12 +389,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
 
             SqlConnection conPSWS = new SqlConnection(__sDbConStr);
+            SqlTransaction trnPSWS = null;
 
             try
             {
                 string sSql = "INSERT INTO IB_Entities(EntityTag,FriendName,ExtendProperties,Description) VALUES('" + EscapeSqlText(sEntityTag) + "','" + EscapeSqlText(sFriendName) + "','" + EscapeSqlText(sExtendProperties) + "','" + EscapeSqlText(sDes) + "');SELECT @@identity";
 
                 DbUtility du = new DbUtility(conPSWS, __log);
+                trnPSWS = du.BeginTransaction();
                 DataTable dtbl = du.GetDataAndKeepConnection(sSql);
                 if (dtbl.Rows.Count > 0)
                 {
@@ -404,7 +406,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                         sSql = "INSERT INTO IB_AppSys(AppSystem,FriendName,EntityID,Description) VALUES('" + EscapeSqlText(sAppSys) + "','" + EscapeSqlText(sFriendNameForAppSys) + "'," + iEntityID.ToString() + ",'');SELECT @@identity";
 
 
-                        dtbl = du.GetDataAndCloseConnection(sSql);
+                        dtbl = du.GetDataAndKeepConnection(sSql);
                         if (dtbl.Rows.Count > 0)
                         {
 
@@ -412,6 +414,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 
                         }
 
+                        trnPSWS.Commit();
                         return iEntityID;
 
                     }
@@ -428,6 +431,15 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             catch (SqlException ee)
             {
+                if (trnPSWS != null && conPSWS.State == ConnectionState.Open)
+                {
+                    try
+                    {
+                        trnPSWS.Rollback();
+                    }
+                    catch { }
+                }
+
                 if (ee.Number == SelsaRo.AIF.MOM.Common.Error.SQLErrorCodes.UNIQUE)
                 {
                     base.SetError(sSessionID, "AppendIBEntity", "不能输入重复的代码");
@@ -441,6 +453,15 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             catch (Exception ee)
             {
+                if (trnPSWS != null && conPSWS.State == ConnectionState.Open)
+                {
+                    try
+                    {
+                        trnPSWS.Rollback();
+                    }
+                    catch { }
+                }
+
                 base.SetError(sSessionID, "AppendIBEntity", ee.Message.ToString());
                 __log.WriteDebug(ee.StackTrace + ee.Message);
                 return -1;

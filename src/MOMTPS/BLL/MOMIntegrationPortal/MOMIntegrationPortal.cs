@@ -324,7 +324,11 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				return false;
 			}
 			
-			DeleteMsgFilterForIB(iMsgFilterID , sSessionID);
+			if(!DeleteMsgFilterForIB(iMsgFilterID , sSessionID))
+			{
+				SetError(sSessionID, "DeleteMsgFilterForMsgTypeForIB", GetError(sSessionID, "DeleteMsgFilterForIB"));
+				return false;
+			}
 
 			SqlConnection cn = new SqlConnection(__sDbConStr);
 			try

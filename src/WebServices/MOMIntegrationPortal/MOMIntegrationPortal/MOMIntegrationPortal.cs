@@ -246,6 +246,10 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 						sRValue = sRValue+",MsgFilterID="+iMsgFilterID.ToString();
 					}
 				}
+				if(sRValue.Trim()=="" && sMsgFormatSchema != null && sMsgFormatSchema.Length>0)
+				{
+					sRValue = "MsgSchema='"+EscapeSqlString(sMsgFormatSchema)+"'";
+				}
 				if(sRValue.Trim()=="")
 				{
 					base.SetError(sSessionID,"ModifyMsgType","没有要修改的字段");
@@ -363,7 +367,11 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				return false;
 			}
 			//delete message filter first
-			DeleteMsgFilter(iMsgFilterID, sSessionID);
+			if(!DeleteMsgFilter(iMsgFilterID, sSessionID))
+			{
+				base.SetError(sSessionID,"DeleteMsgFilterForMsgType",base.GetError(sSessionID,"DeleteMsgFilter"));
+				return false;
+			}
 			//reset msgtype.filterid to -1
 			SqlConnection sqlCon = new SqlConnection(__sDbConStr);
 			try
