@@ -431,15 +431,6 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             catch (SqlException ee)
             {
-                if (trnPSWS != null && conPSWS.State == ConnectionState.Open)
-                {
-                    try
-                    {
-                        trnPSWS.Rollback();
-                    }
-                    catch { }
-                }
-
                 if (ee.Number == SelsaRo.AIF.MOM.Common.Error.SQLErrorCodes.UNIQUE)
                 {
                     base.SetError(sSessionID, "AppendIBEntity", "不能输入重复的代码");
@@ -453,7 +444,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             catch (Exception ee)
             {
-                if (trnPSWS != null && conPSWS.State == ConnectionState.Open)
+                base.SetError(sSessionID, "AppendIBEntity", ee.Message.ToString());
+                __log.WriteDebug(ee.StackTrace + ee.Message);
+                return -1;
+            }
+            finally
+            {
+                //没有提交的事务在关闭连接前回滚
+                if (trnPSWS != null && trnPSWS.Connection != null)
                 {
                     try
                     {
@@ -461,13 +459,6 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                     }
                     catch { }
                 }
-
-                base.SetError(sSessionID, "AppendIBEntity", ee.Message.ToString());
-                __log.WriteDebug(ee.StackTrace + ee.Message);
-                return -1;
-            }
-            finally
-            {
                 if (conPSWS.State == ConnectionState.Open)
                 {
                     conPSWS.Close();
