@@ -155,39 +155,39 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 string sPara = string.Empty;
                 if (sAppAddress != null && sAppAddress.Trim() != "")
                 {
-                    sPara = "Address='" + EscapeSqlValue(sAppAddress) + "'";
+                    sPara = "Address='" + EscapeSqlLiteral(sAppAddress) + "'";
                 }
                 if (sProtocolParams != null)
                 {
                     if (sPara.Trim() == string.Empty)
                     {
-                        sPara = sPara + "ProtocolParams='" + EscapeSqlValue(sProtocolParams) + "'";
+                        sPara = sPara + "ProtocolParams='" + EscapeSqlLiteral(sProtocolParams) + "'";
                     }
                     else
                     {
-                        sPara = sPara + ",ProtocolParams='" + EscapeSqlValue(sProtocolParams) + "'";
+                        sPara = sPara + ",ProtocolParams='" + EscapeSqlLiteral(sProtocolParams) + "'";
                     }
                 }
                 if (sProtocolID != null)
                 {
                     if (sPara.Trim() == string.Empty)
                     {
-                        sPara = sPara + "ProtocolID='" + EscapeSqlValue(sProtocolID) + "'";
+                        sPara = sPara + "ProtocolID='" + EscapeSqlLiteral(sProtocolID) + "'";
                     }
                     else
                     {
-                        sPara = sPara + ",ProtocolID='" + EscapeSqlValue(sProtocolID) + "'";
+                        sPara = sPara + ",ProtocolID='" + EscapeSqlLiteral(sProtocolID) + "'";
                     }
                 }
                 if (sDes != null && sDes.Trim() != "")
                 {
                     if (sPara.Trim() == string.Empty)
                     {
-                        sPara = sPara + "Description='" + EscapeSqlValue(sDes) + "'";
+                        sPara = sPara + "Description='" + EscapeSqlLiteral(sDes) + "'";
                     }
                     else
                     {
-                        sPara = sPara + ",Description='" + EscapeSqlValue(sDes) + "'";
+                        sPara = sPara + ",Description='" + EscapeSqlLiteral(sDes) + "'";
                     }
                 }
                 if (sPara.Trim() == string.Empty)
@@ -203,7 +203,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                     SetError(sSessionID, "ModifyAppEndPoint", "没有要修改的字段");
                     return false;
                 }
-                string sSql = "UPDATE Reg_EndPoint SET " + sPara + " WHERE ID='" + EscapeSqlValue(sEndPointID) + "'";
+                string sSql = "UPDATE Reg_EndPoint SET " + sPara + " WHERE ID='" + EscapeSqlLiteral(sEndPointID) + "'";
                 DbUtility dbUtility = new DbUtility(connSql, __log);
                 int iRetVal = dbUtility.ExecuteNonQueryAndCloseConnection(sSql);
                 if (iRetVal <= 0)
@@ -271,8 +271,8 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 string sSql = "INSERT INTO Reg_EndPoint" +
                     "(ID,Address,ProtocolID,ProtocolParams,AppTagID,Description)" +
                     " VALUES('{0}','{1}','{2}','{3}',{4},'{5}')";
-                sSql = string.Format(sSql, EscapeSqlValue(sEndPointID), EscapeSqlValue(sAppAddress), EscapeSqlValue(sProtocolID),
-                    EscapeSqlValue(sProtocolParams), iAppTagID, EscapeSqlValue(sDes));
+                sSql = string.Format(sSql, EscapeSqlLiteral(sEndPointID), EscapeSqlLiteral(sAppAddress), EscapeSqlLiteral(sProtocolID),
+                    EscapeSqlLiteral(sProtocolParams), iAppTagID, EscapeSqlLiteral(sDes));
                 DbUtility dbUtility = new DbUtility(connSql, __log);
                 int iRetVal = dbUtility.ExecuteNonQueryAndCloseConnection(sSql);
                 if (iRetVal <= 0)
@@ -331,7 +331,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             SqlConnection connSql = new SqlConnection(__sDbConStr);
             try
             {
-                string sSql = "DELETE FROM Reg_EndPoint WHERE ID='" + EscapeSqlValue(sEndPointID) + "'";
+                string sSql = "DELETE FROM Reg_EndPoint WHERE ID='" + EscapeSqlLiteral(sEndPointID) + "'";
                 DbUtility dbUtility = new DbUtility(connSql, __log);
                 int iRetVal = dbUtility.ExecuteNonQueryAndCloseConnection(sSql);
                 if (iRetVal <= 0)
@@ -424,7 +424,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             SqlConnection connSql = new SqlConnection(__sDbConStr);
             try
             {
-                string sSql = "SELECT * FROM Reg_MsgChannel WHERE ID='" + EscapeSqlValue(sMsgChannelID) + "'";
+                string sSql = "SELECT * FROM Reg_MsgChannel WHERE ID='" + EscapeSqlLiteral(sMsgChannelID) + "'";
                 DbUtility dbUtility = new DbUtility(connSql, __log);
                 DataTable dTable = dbUtility.GetDataAndCloseConnection(sSql);
                 if (dTable != null && dTable.Rows.Count > 0)
@@ -497,7 +497,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 string sPara = string.Empty;
                 if (sChannelName != null && sChannelName.Trim() != "")
                 {
-                    sPara = "ChannelName='" + EscapeSqlValue(sChannelName) + "',";
+                    sPara = "ChannelName='" + EscapeSqlLiteral(sChannelName) + "',";
                 }
                 sPara = sPara + "OriginAppSys=" + iOriginAppSys.ToString() + ",";
                 sPara = sPara + "OriginAppType=" + iOriginAppType.ToString() + ",";
@@ -510,11 +510,11 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 sPara = sPara + "IsSubscription=" + (bIsSubscription ? "1" : "0") + ",";
                 sPara = sPara + "IsResponse=" + (bIsResponse ? "1" : "0") + ",";
                 sPara = sPara + "MsgFilterID=" + iMsgFilterID.ToString() + ",";
-                sPara = sPara + "FilterExpression='" + EscapeSqlValue(sFilterExpression) + "',";
-                sPara = sPara + "ChannelProcessors='" + EscapeSqlValue(sChannelProcessors) + "',";
-                sPara = sPara + "EndPointID='" + EscapeSqlValue(sEndPointID) + "',";
-                sPara = sPara + "ResponseChannelID='" + EscapeSqlValue(sResponseChannelID) + "',";
-                sPara = sPara + "Description='" + EscapeSqlValue(sDes) + "'";
+                sPara = sPara + "FilterExpression='" + EscapeSqlLiteral(sFilterExpression) + "',";
+                sPara = sPara + "ChannelProcessors='" + EscapeSqlLiteral(sChannelProcessors) + "',";
+                sPara = sPara + "EndPointID='" + EscapeSqlLiteral(sEndPointID) + "',";
+                sPara = sPara + "ResponseChannelID='" + EscapeSqlLiteral(sResponseChannelID) + "',";
+                sPara = sPara + "Description='" + EscapeSqlLiteral(sDes) + "'";
 
                 if (sPara.Trim() == "")
                 {
@@ -522,7 +522,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                     return false;
                 }
 
-                sSql = "UPDATE Reg_MsgChannel SET " + sPara + " WHERE ID='" + EscapeSqlValue(sMsgChannelID) + "'";
+                sSql = "UPDATE Reg_MsgChannel SET " + sPara + " WHERE ID='" + EscapeSqlLiteral(sMsgChannelID) + "'";
                 DbUtility dbUtility = new DbUtility(connSql, __log);
                 int iRetVal = dbUtility.ExecuteNonQueryAndCloseConnection(sSql);
                 if (iRetVal <= 0)
@@ -581,7 +581,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             SqlConnection connSql = new SqlConnection(__sDbConStr);
             try
             {
-                string sSql = "DELETE FROM Reg_MsgChannel WHERE ID='" + EscapeSqlValue(sMsgChannelID) + "'";
+                string sSql = "DELETE FROM Reg_MsgChannel WHERE ID='" + EscapeSqlLiteral(sMsgChannelID) + "'";
                 DbUtility dbUtility = new DbUtility(connSql, __log);
                 int iRetVal = dbUtility.ExecuteNonQueryAndCloseConnection(sSql);
                 if (iRetVal <= 0)
@@ -732,11 +732,11 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                     ",ResponseChannelID,IsSubscription,IsResponse,MsgFilterID,FilterExpression,ChannelProcessors,EndPointID,IsTemplate,Description)" +
                     " VALUES('{0}','{1}',{2},{3},{4},{5},{6},{7},{8},{9}" +
                     ",'{10}',{11},{12},{13},'{14}','{15}','{16}',1,'{17}')";
-                sSql = string.Format(sSql, EscapeSqlValue(sMsgChannelID), EscapeSqlValue(sChannelName), 
+                sSql = string.Format(sSql, EscapeSqlLiteral(sMsgChannelID), EscapeSqlLiteral(sChannelName), 
                     iOriginAppSys, iOriginAppType, iOriginAppTag, iOriginMsgType,
                     iTargetAppSys, iTargetAppType, iTargetAppTag, iTargetMsgType,
-                    EscapeSqlValue(sResponseChannelID), bIsSubscription ? "1" : "0", bIsResponse ? "1" : "0", iMsgFilterID, 
-                    EscapeSqlValue(sFilterExpression), EscapeSqlValue(sChannelProcessors), EscapeSqlValue(sEndPointID), EscapeSqlValue(sDes));
+                    EscapeSqlLiteral(sResponseChannelID), bIsSubscription ? "1" : "0", bIsResponse ? "1" : "0", iMsgFilterID, 
+                    EscapeSqlLiteral(sFilterExpression), EscapeSqlLiteral(sChannelProcessors), EscapeSqlLiteral(sEndPointID), EscapeSqlLiteral(sDes));
                 DbUtility dbUtility = new DbUtility(connSql, __log);
                 int iRetVal = dbUtility.ExecuteNonQueryAndCloseConnection(sSql);
                 return true;
@@ -845,14 +845,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 string sPara = string.Empty;
                 if (sChannelName != null && sChannelName.Trim() != "")
                 {
-                    sPara = "ChannelName='" + EscapeSqlValue(sChannelName) + "',";
+                    sPara = "ChannelName='" + EscapeSqlLiteral(sChannelName) + "',";
                 }
                 sPara = sPara + "OriginAppSys=" + iOriginAppSys.ToString() + ",";
                 sPara = sPara + "OriginAppType=" + iOriginAppType.ToString() + ",";
                 sPara = sPara + "OriginAppTag=" + iOriginAppTag.ToString() + ",";
                 sPara = sPara + "OriginMsgType=" + iOriginMsgType.ToString() + ",";
-                sPara = sPara + "EndPointID='" + EscapeSqlValue(sEndPointID) + "',";
-                sPara = sPara + "Description='" + EscapeSqlValue(sDes) + "'";
+                sPara = sPara + "EndPointID='" + EscapeSqlLiteral(sEndPointID) + "',";
+                sPara = sPara + "Description='" + EscapeSqlLiteral(sDes) + "'";
 
                 if (sPara.Trim() == "")
                 {
@@ -860,7 +860,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                     return false;
                 }
 
-                sSql = "UPDATE Reg_ExceptionReportSubChannel SET " + sPara + " WHERE ID='" + EscapeSqlValue(sChannelID) + "'";
+                sSql = "UPDATE Reg_ExceptionReportSubChannel SET " + sPara + " WHERE ID='" + EscapeSqlLiteral(sChannelID) + "'";
                 DbUtility dbUtility = new DbUtility(connSql, __log);
                 int iRetVal = dbUtility.ExecuteNonQueryAndCloseConnection(sSql);
                 if (iRetVal <= 0)
@@ -919,7 +919,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             SqlConnection connSql = new SqlConnection(__sDbConStr);
             try
             {
-                string sSql = "DELETE FROM Reg_ExceptionReportSubChannel WHERE ID='" + EscapeSqlValue(sChannelID) + "'";
+                string sSql = "DELETE FROM Reg_ExceptionReportSubChannel WHERE ID='" + EscapeSqlLiteral(sChannelID) + "'";
                 DbUtility dbUtility = new DbUtility(connSql, __log);
                 int iRetVal = dbUtility.ExecuteNonQueryAndCloseConnection(sSql);
                 if (iRetVal <= 0)
@@ -993,14 +993,6 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                     connSql.Close();
                 }
             }
-        }
-
-        /// <summary>
-        /// 转义SQL字符串常量中的单引号
-        /// </summary>
-        private static string EscapeSqlValue(string sValue)
-        {
-            return sValue == null ? null : sValue.Replace("'", "''");
         }
     }
 }

@@ -11,14 +11,6 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 {
     public partial class MOMIntegrationPortal : WebServiceBase, IMOMIntegrationPortal, IMOMBaseSetting, ISystemIntegration
     {
-        /// <summary>
-        /// 转义SQL字符串常量中的单引号
-        /// </summary>
-        private static string EscapeSqlText(string sValue)
-        {
-            return sValue == null ? null : sValue.Replace("'", "''");
-        }
-
         #region 对应AppTag创建异常补偿通道
         [WebMethod]
         public bool AppendExceptionChannelTemplate(string sChannelID, string sChannelName, int iOriginAppSys, int iOriginAppType, int iOriginAppTag, int iOriginMsgType, string sEndPointID, string sDes, string sSessionID)
@@ -56,7 +48,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             try
             {
                 string sSql = "INSERT INTO Reg_ExceptionReportSubChannel(ID,ChannelName,OriginAppSys,OriginAppType,OriginAppTag,OriginMsgType,EndPointID,IsTemplate,Description) VALUES('{0}','{1}',{2},{3},{4},{5},'{6}',1,'{7}')";
-                sSql = string.Format(sSql, EscapeSqlText(sChannelID), EscapeSqlText(sChannelName), iOriginAppSys, iOriginAppType, iOriginAppTag, iOriginMsgType, EscapeSqlText(sEndPointID), EscapeSqlText(sDes));
+                sSql = string.Format(sSql, EscapeSqlLiteral(sChannelID), EscapeSqlLiteral(sChannelName), iOriginAppSys, iOriginAppType, iOriginAppTag, iOriginMsgType, EscapeSqlLiteral(sEndPointID), EscapeSqlLiteral(sDes));
                 DbUtility du = new DbUtility(conPSWS, __log);
                 du.ExecuteNonQueryAndCloseConnection(sSql);
                 return true;
@@ -173,36 +165,36 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 
                 if (sEntityTag != null && sEntityTag.Trim() != "")
                 {
-                    sFields = "EntityTag='" + EscapeSqlText(sEntityTag) + "'";
+                    sFields = "EntityTag='" + EscapeSqlLiteral(sEntityTag) + "'";
                 }
                 if (sFriendName != null && sFriendName.Trim() != "")
                 {
                     if (sFields.Trim() == string.Empty)
                     {
-                        sFields = sFields + "FriendName='" + EscapeSqlText(sFriendName) + "'";
+                        sFields = sFields + "FriendName='" + EscapeSqlLiteral(sFriendName) + "'";
                     }
                     else
                     {
-                        sFields = sFields + ",FriendName='" + EscapeSqlText(sFriendName) + "'";
+                        sFields = sFields + ",FriendName='" + EscapeSqlLiteral(sFriendName) + "'";
                     }
                 }
                 if (sFields.Trim() == string.Empty)
                 {
-                    sFields = sFields + "ExtendProperties='" + EscapeSqlText(sExtendProperties) + "'";
+                    sFields = sFields + "ExtendProperties='" + EscapeSqlLiteral(sExtendProperties) + "'";
                 }
                 else
                 {
-                    sFields = sFields + ",ExtendProperties='" + EscapeSqlText(sExtendProperties) + "'";
+                    sFields = sFields + ",ExtendProperties='" + EscapeSqlLiteral(sExtendProperties) + "'";
                 }
                 if (sDes != null && sDes.Trim() != "")
                 {
                     if (sFields.Trim() == string.Empty)
                     {
-                        sFields = sFields + "Description='" + EscapeSqlText(sDes) + "'";
+                        sFields = sFields + "Description='" + EscapeSqlLiteral(sDes) + "'";
                     }
                     else
                     {
-                        sFields = sFields + ",Description='" + EscapeSqlText(sDes) + "'";
+                        sFields = sFields + ",Description='" + EscapeSqlLiteral(sDes) + "'";
                     }
                 }
 
@@ -393,7 +385,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 
             try
             {
-                string sSql = "INSERT INTO IB_Entities(EntityTag,FriendName,ExtendProperties,Description) VALUES('" + EscapeSqlText(sEntityTag) + "','" + EscapeSqlText(sFriendName) + "','" + EscapeSqlText(sExtendProperties) + "','" + EscapeSqlText(sDes) + "');SELECT @@identity";
+                string sSql = "INSERT INTO IB_Entities(EntityTag,FriendName,ExtendProperties,Description) VALUES('" + EscapeSqlLiteral(sEntityTag) + "','" + EscapeSqlLiteral(sFriendName) + "','" + EscapeSqlLiteral(sExtendProperties) + "','" + EscapeSqlLiteral(sDes) + "');SELECT @@identity";
 
                 DbUtility du = new DbUtility(conPSWS, __log);
                 trnPSWS = du.BeginTransaction();
@@ -403,7 +395,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                     int iEntityID = int.Parse(dtbl.Rows[0][0].ToString());
                     if (iEntityID > 0)
                     {
-                        sSql = "INSERT INTO IB_AppSys(AppSystem,FriendName,EntityID,Description) VALUES('" + EscapeSqlText(sAppSys) + "','" + EscapeSqlText(sFriendNameForAppSys) + "'," + iEntityID.ToString() + ",'');SELECT @@identity";
+                        sSql = "INSERT INTO IB_AppSys(AppSystem,FriendName,EntityID,Description) VALUES('" + EscapeSqlLiteral(sAppSys) + "','" + EscapeSqlLiteral(sFriendNameForAppSys) + "'," + iEntityID.ToString() + ",'');SELECT @@identity";
 
 
                         dtbl = du.GetDataAndKeepConnection(sSql);
@@ -622,26 +614,26 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 
                 if (sAppType != null && sAppType.Trim() != "")
                 {
-                    sFields = "AppType='" + EscapeSqlText(sAppType) + "'";
+                    sFields = "AppType='" + EscapeSqlLiteral(sAppType) + "'";
                 }
                 if (sFriendName != null && sFriendName.Trim() != "")
                 {
                     if (sFields.Trim() == string.Empty)
                     {
-                        sFields = sFields + "FriendName='" + EscapeSqlText(sFriendName) + "'";
+                        sFields = sFields + "FriendName='" + EscapeSqlLiteral(sFriendName) + "'";
                     }
                     else
                     {
-                        sFields = sFields + ",FriendName='" + EscapeSqlText(sFriendName) + "'";
+                        sFields = sFields + ",FriendName='" + EscapeSqlLiteral(sFriendName) + "'";
                     }
                 }
                 if (sFields.Trim() == string.Empty)
                 {
-                    sFields = sFields + "ExtendProperties='" + EscapeSqlText(sExtendProperties) + "'";
+                    sFields = sFields + "ExtendProperties='" + EscapeSqlLiteral(sExtendProperties) + "'";
                 }
                 else
                 {
-                    sFields = sFields + ",ExtendProperties='" + EscapeSqlText(sExtendProperties) + "'";
+                    sFields = sFields + ",ExtendProperties='" + EscapeSqlLiteral(sExtendProperties) + "'";
                 }
                 if (sFields.Trim() == string.Empty)
                 {
@@ -655,11 +647,11 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 {
                     if (sFields.Trim() == string.Empty)
                     {
-                        sFields = sFields + "Description='" + EscapeSqlText(sDes) + "'";
+                        sFields = sFields + "Description='" + EscapeSqlLiteral(sDes) + "'";
                     }
                     else
                     {
-                        sFields = sFields + ",Description='" + EscapeSqlText(sDes) + "'";
+                        sFields = sFields + ",Description='" + EscapeSqlLiteral(sDes) + "'";
                     }
                 }
 
@@ -810,7 +802,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             try
             {
                 string sSql = "INSERT INTO IB_AppType(AppType,FriendName,AppSysID,ExtendProperties,Description) VALUES('{0}','{1}',{2},'{3}','{4}');SELECT @@identity";
-                sSql = string.Format(sSql, EscapeSqlText(sAppType), EscapeSqlText(sFriendName), iAppSysID, EscapeSqlText(sExtendProperties), EscapeSqlText(sDes));
+                sSql = string.Format(sSql, EscapeSqlLiteral(sAppType), EscapeSqlLiteral(sFriendName), iAppSysID, EscapeSqlLiteral(sExtendProperties), EscapeSqlLiteral(sDes));
 
                 DbUtility du = new DbUtility(conPSWS, __log);
                 DataTable dtbl = du.GetDataAndCloseConnection(sSql);
@@ -895,7 +887,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             try
             {
                 string sSql = "INSERT INTO IB_AppType(AppType,FriendName,AppSysID,ParentID,ExtendProperties,Description) VALUES('{0}','{1}',{2},{3},'{4}','{5}');SELECT @@identity";
-                sSql = string.Format(sSql, EscapeSqlText(sAppType), EscapeSqlText(sFriendName), iAppSysID, iParentID, EscapeSqlText(sExtendProperties), EscapeSqlText(sDes));
+                sSql = string.Format(sSql, EscapeSqlLiteral(sAppType), EscapeSqlLiteral(sFriendName), iAppSysID, iParentID, EscapeSqlLiteral(sExtendProperties), EscapeSqlLiteral(sDes));
 
                 DbUtility du = new DbUtility(conPSWS, __log);
                 DataTable dtbl = du.GetDataAndCloseConnection(sSql);

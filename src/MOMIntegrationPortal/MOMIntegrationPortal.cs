@@ -51,12 +51,6 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				__sCfgPath, __sAppID, __sDbID, __sLogKey, __sDbConKey);
 		}
 
-		private static string EscapeSqlString(string sValue)
-		{
-			if(sValue == null) return null;
-			return sValue.Replace("'", "''");
-		}
-
 		//description:
 		//	可能的调用环境为企业应用->数据源去找合适消息通道->集成平台
 		//	为了提高速度、frmjc返回了数据库连接字符串，企业产品在开始数据传递的时候把数据库连接字符串传过来
@@ -189,17 +183,17 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				
 				if(sMsgType != null && sMsgType.Trim() != "")
 				{
-					sRValue = "MsgType='"+EscapeSqlString(sMsgType)+"'";
+					sRValue = "MsgType='"+EscapeSqlLiteral(sMsgType)+"'";
 				}
 				if(sFriendName != null && sFriendName.Trim() != "")
 				{
 					if(sRValue.Trim() == string.Empty)
 					{
-						sRValue = sRValue +"FriendName='"+EscapeSqlString(sFriendName)+"'";
+						sRValue = sRValue +"FriendName='"+EscapeSqlLiteral(sFriendName)+"'";
 					}
 					else
 					{
-						sRValue = sRValue +",FriendName='"+EscapeSqlString(sFriendName)+"'";
+						sRValue = sRValue +",FriendName='"+EscapeSqlLiteral(sFriendName)+"'";
 					}
 				}
 				if(iAppTypeID > 0)
@@ -217,11 +211,11 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				{
 					if(sRValue.Trim() == string.Empty)
 					{
-						sRValue = sRValue+"Description='"+EscapeSqlString(sDes)+"'";
+						sRValue = sRValue+"Description='"+EscapeSqlLiteral(sDes)+"'";
 					}
 					else
 					{
-						sRValue = sRValue+",Description='"+EscapeSqlString(sDes)+"'";
+						sRValue = sRValue+",Description='"+EscapeSqlLiteral(sDes)+"'";
 					}
 				}
 				if(iMsgTypeCategoryID > 0)
@@ -248,7 +242,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				if(sRValue.Trim()=="" && sMsgFormatSchema != null && sMsgFormatSchema.Length>0)
 				{
-					sRValue = "MsgSchema='"+EscapeSqlString(sMsgFormatSchema)+"'";
+					sRValue = "MsgSchema='"+EscapeSqlLiteral(sMsgFormatSchema)+"'";
 				}
 				if(sRValue.Trim()=="")
 				{
@@ -266,7 +260,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 
 				if(sMsgFormatSchema != null && sMsgFormatSchema.Length>0)
 				{
-					sSQL = string.Format("UPDATE MOM_MsgType SET MsgSchema='{0}' WHERE ID={1}",EscapeSqlString(sMsgFormatSchema),iMsgTypeID);
+					sSQL = string.Format("UPDATE MOM_MsgType SET MsgSchema='{0}' WHERE ID={1}",EscapeSqlLiteral(sMsgFormatSchema),iMsgTypeID);
 					oDbUtility.ExecuteNonQueryAndCloseConnection(sSQL);
 				}
 
@@ -479,17 +473,17 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				string sRValue = string.Empty;
 				if(sAppType != null && sAppType.Trim() != "")
 				{
-					sRValue = "AppType='"+EscapeSqlString(sAppType)+"'";
+					sRValue = "AppType='"+EscapeSqlLiteral(sAppType)+"'";
 				}
 				if(sFriendName != null && sFriendName.Trim() != "")
 				{
 					if(sRValue.Trim() == string.Empty)
 					{
-						sRValue = sRValue+"FriendName='"+EscapeSqlString(sFriendName)+"'";
+						sRValue = sRValue+"FriendName='"+EscapeSqlLiteral(sFriendName)+"'";
 					}
 					else
 					{
-						sRValue = sRValue+",FriendName='"+EscapeSqlString(sFriendName)+"'";
+						sRValue = sRValue+",FriendName='"+EscapeSqlLiteral(sFriendName)+"'";
 					}
 				}
 				if(sRValue.Trim() == string.Empty)
@@ -504,11 +498,11 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				{
 					if(sRValue.Trim() == string.Empty)
 					{
-						sRValue = sRValue+"Description='"+EscapeSqlString(sDes)+"'";
+						sRValue = sRValue+"Description='"+EscapeSqlLiteral(sDes)+"'";
 					}
 					else
 					{
-						sRValue = sRValue+",Description='"+EscapeSqlString(sDes)+"'";
+						sRValue = sRValue+",Description='"+EscapeSqlLiteral(sDes)+"'";
 					}
 				}
 				if(sRValue.Trim()=="")
@@ -581,7 +575,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			SqlConnection sqlCon = new SqlConnection(__sDbConStr);
 			try
 			{
-				string sSQL = string.Format("INSERT INTO MOM_AppTag(AppTag,FriendName,AppTypeID,Description) VALUES('{0}','{1}',{2},'{3}');SELECT @@identity",EscapeSqlString(sAppTag),EscapeSqlString(sFriendName),iAppTypeID,EscapeSqlString(sDes));
+				string sSQL = string.Format("INSERT INTO MOM_AppTag(AppTag,FriendName,AppTypeID,Description) VALUES('{0}','{1}',{2},'{3}');SELECT @@identity",EscapeSqlLiteral(sAppTag),EscapeSqlLiteral(sFriendName),iAppTypeID,EscapeSqlLiteral(sDes));
 				DbUtility oDbUtility=new DbUtility(sqlCon, __log);
 				DataTable oTable = oDbUtility.GetDataAndCloseConnection(sSQL) ;
 				if( oTable.Rows.Count > 0 )
@@ -636,17 +630,17 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				string sRValue = string.Empty;
 				if(sAppTag != null && sAppTag.Trim() != "")
 				{
-					sRValue = "AppTag='"+EscapeSqlString(sAppTag)+"'";
+					sRValue = "AppTag='"+EscapeSqlLiteral(sAppTag)+"'";
 				}
 				if(sFriendName != null && sFriendName.Trim() != "")
 				{
 					if(sRValue.Trim() == string.Empty)
 					{
-						sRValue = sRValue + "FriendName='"+EscapeSqlString(sFriendName)+"'";
+						sRValue = sRValue + "FriendName='"+EscapeSqlLiteral(sFriendName)+"'";
 					}
 					else
 					{
-						sRValue = sRValue + ",FriendName='"+EscapeSqlString(sFriendName)+"'";
+						sRValue = sRValue + ",FriendName='"+EscapeSqlLiteral(sFriendName)+"'";
 					}
 				}
 				if(iAppTypeID > 0)
@@ -664,11 +658,11 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				{
 					if(sRValue.Trim() == string.Empty)
 					{
-						sRValue = sRValue+"Description='"+EscapeSqlString(sDes)+"'";
+						sRValue = sRValue+"Description='"+EscapeSqlLiteral(sDes)+"'";
 					}
 					else
 					{
-						sRValue = sRValue+",Description='"+EscapeSqlString(sDes)+"'";
+						sRValue = sRValue+",Description='"+EscapeSqlLiteral(sDes)+"'";
 					}
 				}				
 				if(sRValue.Trim()=="")
