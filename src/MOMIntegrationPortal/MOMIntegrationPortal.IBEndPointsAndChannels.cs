@@ -18,7 +18,6 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 	public partial class MOMIntegrationPortal : WebServiceBase, IMOMIntegrationPortal, IMOMBaseSetting, ISystemIntegration
 	{
 		#region 界面端调用的接口
-		#region 界面单元测试完毕2006-7-28
 
         /// <summary>
         /// 获取与消息类型相关的应用标记(通过消息类型标识获取与之相关的应用标记)
@@ -118,7 +117,6 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 			}
 		}
-		#endregion
         /// <summary>
         /// 增加消息类型和应用标记之间的关系
         /// </summary>
@@ -238,7 +236,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 		}
 		#endregion
 
-		#region 界面单元测试完毕2006-7-24,修改于2006-08-02
+		#region 应用终点管理
         /// <summary>
         /// 获取应用服务终点(获取应用服务终点数据集,条件表达式为空则获取全部)
         /// </summary>
@@ -535,7 +533,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 		}
 		#endregion
 
-		#region 界面端引擎配置模块调用接口 修改于2006-8-2
+		#region 界面端引擎配置模块调用接口
 
 	    /// <summary>
 	    /// 查询通道表获取通道集
@@ -734,7 +732,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 		}
 
         /// <summary>
-        /// 修改指定消息通道 (接口单元测试未通过,修改于2006-08-17)
+        /// 修改指定消息通道
         /// </summary>
         /// <param name="sMsgChannelID">不能为NULL or ""</param>
         /// <param name="sChannelName">可以为null or ""</param>

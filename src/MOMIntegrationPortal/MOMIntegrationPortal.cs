@@ -123,8 +123,6 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 		}
 
 //配置信息管理
-//配置信息管理
-//配置信息管理
 
 		// 修改引擎对服务器的配置信息。
 		[WebMethod]
@@ -163,8 +161,6 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 		}
 		
-//消息类型管理
-//消息类型管理
 //消息类型管理
 		[WebMethod]
 		public bool ModifyMsgType( int iMsgTypeID, string sMsgType, string sFriendName, string sMsgFormatSchema, string sDes, int iMsgFilterID, int iAppTypeID, int iMsgTypeCategoryID, string sSessionID)
@@ -397,8 +393,6 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 		
 		
 //应用系统管理
-//应用系统管理
-//应用系统管理
 		[WebMethod]
 		public bool DeleteAppSystem(int iAppSysID, string sSessionID)
 		{
@@ -450,8 +444,6 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 		}
 
-//子产品模块管理
-//子产品模块管理
 //子产品模块管理
 		[WebMethod]
 		public bool ModifyAppType(int iAppTypeID, string sAppType, string sFriendName, string sDes, int iAppSysID, string sSessionID)
@@ -549,8 +541,6 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 		}
 		
-//集成接口管理
-//集成接口管理
 //集成接口管理
 		[WebMethod]
 		public int AppendAppTag(string sAppTag, string sFriendName, int iAppTypeID, string sDes ,string sSessionID)
