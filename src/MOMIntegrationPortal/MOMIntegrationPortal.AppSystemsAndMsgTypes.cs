@@ -878,12 +878,12 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 
 				if (dt.Rows.Count>0)
 				{
-					int iTmp= Int32.Parse(dt.Rows[0][0].ToString());
+					int iMsgTypeID= Int32.Parse(dt.Rows[0][0].ToString());
 
-                    cmd = String .Format("UPDATE MOM_MsgType SET MsgSchema='{0}' WHERE ID={1}", EscapeSqlLiteral(sSchema), iTmp);
+                    cmd = String.Format("UPDATE MOM_MsgType SET MsgSchema='{0}' WHERE ID={1}", EscapeSqlLiteral(sSchema), iMsgTypeID);
                     dbu.ExecuteNonQueryAndCloseConnection(cmd);
 					
-					return iTmp;
+					return iMsgTypeID;
 				}
 
 				return -1;

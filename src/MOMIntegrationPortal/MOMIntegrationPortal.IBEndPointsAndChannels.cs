@@ -937,7 +937,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				{
 					conn.Close();
 				}
-				bool bRet = EnabledMsgChannelForIB(sMsgChannelID, false, sSessionID);;
+				bool bRet = EnabledMsgChannelForIB(sMsgChannelID, false, sSessionID);
 				if(e.Number == SQLErrorCodes.FOREIGN_KEY)
 				{
 					SetError(sSessionID, "DeleteMsgChannelForIB", "请先删除相关的通道任务");
@@ -964,12 +964,12 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 		}
         /// <summary>
-        /// 删除消息通道2 (被事务处理调用)
+        /// 删除消息通道 (被事务处理调用)
         /// </summary>
         /// <param name="sMsgChannelID">要删除的通道ID,该通道不能正在被使用</param>
         /// <param name="sSessionID"></param>
         /// <returns>成功返回true,失败返回false,检查SetError消息</returns>
-        private bool DeleteMsgChannelForIB2(string sMsgChannelID, string sSessionID)
+        private bool DeleteMsgChannelForIBInTransaction(string sMsgChannelID, string sSessionID)
 		{
 			if(!__bInit)
 			{
@@ -977,7 +977,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			if(sMsgChannelID == null || sMsgChannelID.Length == 0)
 			{
-				SetError(sSessionID, "DeleteMsgChannelForIB2", "sMsgChannelID不能为空");
+				SetError(sSessionID, "DeleteMsgChannelForIBInTransaction", "sMsgChannelID不能为空");
 				return false;
 			}
             SqlConnection conn = GetDBConnection();
@@ -987,34 +987,34 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				try
 				{
 					sSQL = "USE QUABETIA;DELETE FROM IB_MsgChannel WHERE ID='" + EscapeSqlLiteral(sMsgChannelID) + "'";
-                    SqlCommand cmdDeleteMsgChannelForIB2 = new SqlCommand(sSQL, conn);
+                    SqlCommand cmdDelete = new SqlCommand(sSQL, conn);
                     
                     if (_momDBTrans != null)                          //重复使用外部MOM数据库事务优先原则
-                        cmdDeleteMsgChannelForIB2.Transaction = _momDBTrans;
+                        cmdDelete.Transaction = _momDBTrans;
                     else if (conn.State == ConnectionState.Closed)    //自己开启连接
                         conn.Open();
 
-                    int iRet = cmdDeleteMsgChannelForIB2.ExecuteNonQuery();
+                    int iRet = cmdDelete.ExecuteNonQuery();
 					if(iRet <= 0)
 					{
-						SetError(sSessionID, "DeleteMsgChannelForIB2", "没有该记录");
+						SetError(sSessionID, "DeleteMsgChannelForIBInTransaction", "没有该记录");
 						return true;
 					}
 				}
 				catch
 				{
 					sSQL = "USE QUABETIA;UPDATE IB_MsgChannel SET IsTemplate=1 WHERE ID='" + EscapeSqlLiteral(sMsgChannelID) + "'";
-                    SqlCommand cmdUpdateMsgChannelForIB2 = new SqlCommand(sSQL, conn);
+                    SqlCommand cmdUpdate = new SqlCommand(sSQL, conn);
 
                     if (_momDBTrans != null)                          //重复使用外部MOM数据库事务优先原则
-                        cmdUpdateMsgChannelForIB2.Transaction = _momDBTrans;
+                        cmdUpdate.Transaction = _momDBTrans;
                     else if (conn.State == ConnectionState.Closed)    //自己开启连接
                         conn.Open();
 
-                    int iRet = cmdUpdateMsgChannelForIB2.ExecuteNonQuery();
+                    int iRet = cmdUpdate.ExecuteNonQuery();
 					if(iRet <= 0)
 					{
-						SetError(sSessionID, "DeleteMsgChannelForIB2", "没有该记录");
+						SetError(sSessionID, "DeleteMsgChannelForIBInTransaction", "没有该记录");
 						return true;
 					}
 					return false;
@@ -1029,14 +1029,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				{
 					conn.Close();
 				}
-				bool bRet = EnabledMsgChannelForIB(sMsgChannelID, false, sSessionID);;
+				bool bRet = EnabledMsgChannelForIB(sMsgChannelID, false, sSessionID);
 				if(e.Number == SQLErrorCodes.FOREIGN_KEY)
 				{
-					SetError(sSessionID, "DeleteMsgChannelForIB2", "请先删除相关的通道任务");
+					SetError(sSessionID, "DeleteMsgChannelForIBInTransaction", "请先删除相关的通道任务");
 				}
 				else
 				{
-					SetError(sSessionID, "DeleteMsgChannelForIB2", e.Message.ToString());
+					SetError(sSessionID, "DeleteMsgChannelForIBInTransaction", e.Message.ToString());
 				}
 				__log.WriteDebug(e.StackTrace + e.Message);
 				return bRet;
@@ -1044,7 +1044,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			catch(Exception er)
 			{
                 if (IsExternalDBConnection) throw er;
-				SetError(sSessionID, "DeleteMsgChannelForIB2", er.Message.ToString());
+				SetError(sSessionID, "DeleteMsgChannelForIBInTransaction", er.Message.ToString());
 				__log.WriteDebug(er.StackTrace + er.Message);
 				return false;
 			}

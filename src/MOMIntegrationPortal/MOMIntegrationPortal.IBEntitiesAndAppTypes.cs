@@ -44,12 +44,12 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             #endregion
 
-            SqlConnection conPSWS = new SqlConnection(__sDbConStr);
+            SqlConnection conn = new SqlConnection(__sDbConStr);
             try
             {
                 string sSql = "INSERT INTO Reg_ExceptionReportSubChannel(ID,ChannelName,OriginAppSys,OriginAppType,OriginAppTag,OriginMsgType,EndPointID,IsTemplate,Description) VALUES('{0}','{1}',{2},{3},{4},{5},'{6}',1,'{7}')";
                 sSql = string.Format(sSql, EscapeSqlLiteral(sChannelID), EscapeSqlLiteral(sChannelName), iOriginAppSys, iOriginAppType, iOriginAppTag, iOriginMsgType, EscapeSqlLiteral(sEndPointID), EscapeSqlLiteral(sDes));
-                DbUtility du = new DbUtility(conPSWS, __log);
+                DbUtility du = new DbUtility(conn, __log);
                 du.ExecuteNonQueryAndCloseConnection(sSql);
                 return true;
             }
@@ -74,9 +74,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             finally
             {
-                if (conPSWS.State == ConnectionState.Open)
+                if (conn.State == ConnectionState.Open)
                 {
-                    conPSWS.Close();
+                    conn.Close();
                 }
             }
         }
@@ -97,12 +97,12 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             #endregion
 
-            SqlConnection conPSWS = new SqlConnection(__sDbConStr);
+            SqlConnection conn = new SqlConnection(__sDbConStr);
             try
             {
                 string sSql = "SELECT IB_Entities.ID,IB_Entities.EntityTag,IB_Entities.FriendName,IB_Entities.ExtendProperties,IB_Entities.Description,IB_AppSys.ID AS AppSysID,IB_AppSys.AppSystem,IB_AppSys.FriendName AS AppSysName FROM IB_Entities INNER JOIN IB_AppSys ON IB_Entities.ID=IB_AppSys.EntityID";
 
-                DbUtility du = new DbUtility(conPSWS, __log);
+                DbUtility du = new DbUtility(conn, __log);
                 DataTable dtbl = du.GetDataAndCloseConnection(sSql);
                 if (dtbl != null && dtbl.Rows.Count > 0)
                 {
@@ -121,9 +121,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             finally
             {
-                if (conPSWS.State == ConnectionState.Open)
+                if (conn.State == ConnectionState.Open)
                 {
-                    conPSWS.Close();
+                    conn.Close();
                 }
             }
         }
@@ -157,7 +157,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 return false;
             }
 
-            SqlConnection conPSWS = new SqlConnection(__sDbConStr);
+            SqlConnection conn = new SqlConnection(__sDbConStr);
 
             try
             {
@@ -205,7 +205,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 string sSql = "UPDATE IB_Entities SET " + sFields + " WHERE ID=" + iEntityID.ToString();
 
-                DbUtility du = new DbUtility(conPSWS, __log);
+                DbUtility du = new DbUtility(conn, __log);
                 int iRet = du.ExecuteNonQueryAndCloseConnection(sSql);
                 if (iRet <= 0)
                 {
@@ -235,9 +235,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             finally
             {
-                if (conPSWS.State == ConnectionState.Open)
+                if (conn.State == ConnectionState.Open)
                 {
-                    conPSWS.Close();
+                    conn.Close();
                 }
             }
         }
@@ -264,39 +264,39 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 return false;
             }
 
-            SqlConnection conPSWS = new SqlConnection(__sDbConStr);
-            SqlTransaction trnPSWS = null;
+            SqlConnection conn = new SqlConnection(__sDbConStr);
+            SqlTransaction trans = null;
             try
             {
                 string sSql = "DELETE FROM IB_Entities WHERE ID=" + iEntityID.ToString();
 
 
-                SqlCommand cmmPSWS = new SqlCommand(sSql, conPSWS);
-                conPSWS.Open();
+                SqlCommand cmd = new SqlCommand(sSql, conn);
+                conn.Open();
 
-                trnPSWS = conPSWS.BeginTransaction();
-                cmmPSWS.Transaction = trnPSWS;
+                trans = conn.BeginTransaction();
+                cmd.Transaction = trans;
 
-                int iRet = cmmPSWS.ExecuteNonQuery();
+                int iRet = cmd.ExecuteNonQuery();
                 if (iRet <= 0)
                 {
                     base.SetError(sSessionID, "DeleteIBEntity", "没有该记录");
-                    trnPSWS.Rollback();
-                    conPSWS.Close();
+                    trans.Rollback();
+                    conn.Close();
                     return false;
                 }
 
-                trnPSWS.Commit();
-                conPSWS.Close();
+                trans.Commit();
+                conn.Close();
                 return true;
             }
             catch (SqlException ee)
             {
-                if (trnPSWS != null && conPSWS.State == ConnectionState.Open)
+                if (trans != null && conn.State == ConnectionState.Open)
                 {
                     try
                     {
-                        trnPSWS.Rollback();
+                        trans.Rollback();
                     }
                     catch { }
                 }
@@ -315,11 +315,11 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             catch (Exception ee)
             {
-                if (trnPSWS != null && conPSWS.State == ConnectionState.Open)
+                if (trans != null && conn.State == ConnectionState.Open)
                 {
                     try
                     {
-                        trnPSWS.Rollback();
+                        trans.Rollback();
                     }
                     catch { }
                 }
@@ -330,9 +330,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             finally
             {
-                if (conPSWS.State == ConnectionState.Open)
+                if (conn.State == ConnectionState.Open)
                 {
-                    conPSWS.Close();
+                    conn.Close();
                 }
             }
         }
@@ -380,15 +380,15 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 return -1;
             }
 
-            SqlConnection conPSWS = new SqlConnection(__sDbConStr);
-            SqlTransaction trnPSWS = null;
+            SqlConnection conn = new SqlConnection(__sDbConStr);
+            SqlTransaction trans = null;
 
             try
             {
                 string sSql = "INSERT INTO IB_Entities(EntityTag,FriendName,ExtendProperties,Description) VALUES('" + EscapeSqlLiteral(sEntityTag) + "','" + EscapeSqlLiteral(sFriendName) + "','" + EscapeSqlLiteral(sExtendProperties) + "','" + EscapeSqlLiteral(sDes) + "');SELECT @@identity";
 
-                DbUtility du = new DbUtility(conPSWS, __log);
-                trnPSWS = du.BeginTransaction();
+                DbUtility du = new DbUtility(conn, __log);
+                trans = du.BeginTransaction();
                 DataTable dtbl = du.GetDataAndKeepConnection(sSql);
                 if (dtbl.Rows.Count > 0)
                 {
@@ -406,7 +406,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 
                         }
 
-                        trnPSWS.Commit();
+                        trans.Commit();
                         return iEntityID;
 
                     }
@@ -443,17 +443,17 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             finally
             {
                 //没有提交的事务在关闭连接前回滚
-                if (trnPSWS != null && trnPSWS.Connection != null)
+                if (trans != null && trans.Connection != null)
                 {
                     try
                     {
-                        trnPSWS.Rollback();
+                        trans.Rollback();
                     }
                     catch { }
                 }
-                if (conPSWS.State == ConnectionState.Open)
+                if (conn.State == ConnectionState.Open)
                 {
-                    conPSWS.Close();
+                    conn.Close();
                 }
             }
         }
@@ -482,12 +482,12 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 return null;
             }
 
-            SqlConnection conPSWS = new SqlConnection(__sDbConStr);
+            SqlConnection conn = new SqlConnection(__sDbConStr);
             try
             {
                 string sSql = "SELECT * FROM IB_AppType WHERE ParentID IS NULL AND AppSysID=" + iAppSysID.ToString();
 
-                DbUtility du = new DbUtility(conPSWS, __log);
+                DbUtility du = new DbUtility(conn, __log);
                 DataTable dtbl = du.GetDataAndCloseConnection(sSql);
                 if (dtbl != null && dtbl.Rows.Count > 0)
                 {
@@ -506,9 +506,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             finally
             {
-                if (conPSWS.State == ConnectionState.Open)
+                if (conn.State == ConnectionState.Open)
                 {
-                    conPSWS.Close();
+                    conn.Close();
                 }
             }
         }
@@ -540,12 +540,12 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 return null;
             }
 
-            SqlConnection conPSWS = new SqlConnection(__sDbConStr);
+            SqlConnection conn = new SqlConnection(__sDbConStr);
             try
             {
                 string sSql = string.Format("SELECT * FROM IB_AppType WHERE AppSysID={0} AND ParentID={1}", iAppSysID, iParentID);
 
-                DbUtility du = new DbUtility(conPSWS, __log);
+                DbUtility du = new DbUtility(conn, __log);
                 DataTable dtbl = du.GetDataAndCloseConnection(sSql);
                 if (dtbl != null && dtbl.Rows.Count > 0)
                 {
@@ -564,9 +564,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             finally
             {
-                if (conPSWS.State == ConnectionState.Open)
+                if (conn.State == ConnectionState.Open)
                 {
-                    conPSWS.Close();
+                    conn.Close();
                 }
             }
         }
@@ -606,7 +606,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 return false;
             }
 
-            SqlConnection conPSWS = new SqlConnection(__sDbConStr);
+            SqlConnection conn = new SqlConnection(__sDbConStr);
 
             try
             {
@@ -662,7 +662,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 string sSql = "UPDATE IB_AppType SET " + sFields + " WHERE ID=" + iAppTypeID.ToString();
 
-                DbUtility du = new DbUtility(conPSWS, __log);
+                DbUtility du = new DbUtility(conn, __log);
                 int iRet = du.ExecuteNonQueryAndCloseConnection(sSql);
                 if (iRet <= 0)
                 {
@@ -692,9 +692,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             finally
             {
-                if (conPSWS.State == ConnectionState.Open)
+                if (conn.State == ConnectionState.Open)
                 {
-                    conPSWS.Close();
+                    conn.Close();
                 }
             }
         }
@@ -720,13 +720,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 return false;
             }
 
-            SqlConnection conPSWS = new SqlConnection(__sDbConStr);
+            SqlConnection conn = new SqlConnection(__sDbConStr);
 
             try
             {
                 string sSql = "DELETE FROM IB_AppType WHERE ID=" + iAppTypeID.ToString();
 
-                DbUtility du = new DbUtility(conPSWS, __log);
+                DbUtility du = new DbUtility(conn, __log);
                 int iRet = du.ExecuteNonQueryAndCloseConnection(sSql);
                 if (iRet <= 0)
                 {
@@ -756,9 +756,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             finally
             {
-                if (conPSWS.State == ConnectionState.Open)
+                if (conn.State == ConnectionState.Open)
                 {
-                    conPSWS.Close();
+                    conn.Close();
                 }
             }
         }
@@ -798,13 +798,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 return -1;
             }
 
-            SqlConnection conPSWS = new SqlConnection(__sDbConStr);
+            SqlConnection conn = new SqlConnection(__sDbConStr);
             try
             {
                 string sSql = "INSERT INTO IB_AppType(AppType,FriendName,AppSysID,ExtendProperties,Description) VALUES('{0}','{1}',{2},'{3}','{4}');SELECT @@identity";
                 sSql = string.Format(sSql, EscapeSqlLiteral(sAppType), EscapeSqlLiteral(sFriendName), iAppSysID, EscapeSqlLiteral(sExtendProperties), EscapeSqlLiteral(sDes));
 
-                DbUtility du = new DbUtility(conPSWS, __log);
+                DbUtility du = new DbUtility(conn, __log);
                 DataTable dtbl = du.GetDataAndCloseConnection(sSql);
                 if (dtbl.Rows.Count > 0)
                 {
@@ -836,9 +836,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             finally
             {
-                if (conPSWS.State == ConnectionState.Open)
+                if (conn.State == ConnectionState.Open)
                 {
-                    conPSWS.Close();
+                    conn.Close();
                 }
             }
         }
@@ -883,13 +883,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 base.SetError(sSessionID, "AppendSubAppTypeForIB", "sFriendName不能为空");
                 return -1;
             }
-            SqlConnection conPSWS = new SqlConnection(__sDbConStr);
+            SqlConnection conn = new SqlConnection(__sDbConStr);
             try
             {
                 string sSql = "INSERT INTO IB_AppType(AppType,FriendName,AppSysID,ParentID,ExtendProperties,Description) VALUES('{0}','{1}',{2},{3},'{4}','{5}');SELECT @@identity";
                 sSql = string.Format(sSql, EscapeSqlLiteral(sAppType), EscapeSqlLiteral(sFriendName), iAppSysID, iParentID, EscapeSqlLiteral(sExtendProperties), EscapeSqlLiteral(sDes));
 
-                DbUtility du = new DbUtility(conPSWS, __log);
+                DbUtility du = new DbUtility(conn, __log);
                 DataTable dtbl = du.GetDataAndCloseConnection(sSql);
                 if (dtbl.Rows.Count > 0)
                 {
@@ -921,9 +921,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             finally
             {
-                if (conPSWS.State == ConnectionState.Open)
+                if (conn.State == ConnectionState.Open)
                 {
-                    conPSWS.Close();
+                    conn.Close();
                 }
             }
         }
@@ -951,13 +951,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 base.SetError(sSessionID, "GetMsgTypesForIB", "iAppTypeID不能为负值");
                 return null;
             }
-            SqlConnection conPSWS = new SqlConnection(__sDbConStr);
+            SqlConnection conn = new SqlConnection(__sDbConStr);
 
             try
             {
                 string sSql = string.Format("SELECT * FROM V_IB_MsgType WHERE AppTypeID={0} AND MsgType not like '%_SrvDes'", iAppTypeID);
 
-                DbUtility du = new DbUtility(conPSWS, __log);
+                DbUtility du = new DbUtility(conn, __log);
                 DataTable dtbl = du.GetDataAndCloseConnection(sSql);
                 if (dtbl != null && dtbl.Rows.Count > 0)
                 {
@@ -977,9 +977,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             finally
             {
-                if (conPSWS.State == ConnectionState.Open)
+                if (conn.State == ConnectionState.Open)
                 {
-                    conPSWS.Close();
+                    conn.Close();
                 }
             }
         }
@@ -1002,13 +1002,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				base.SetError(sSessionID, "GetMsgSchemaForIB", "iMsgTypeID不能为负值");
 				return null;
 			}
-			SqlConnection conPSWS = new SqlConnection(__sDbConStr);
+			SqlConnection conn = new SqlConnection(__sDbConStr);
 
 			try
 			{
 				string sSql = string.Format("SELECT MsgSchema FROM IB_MsgType WITH (NOLOCK) WHERE ID={0}", iMsgTypeID );
 
-				DbUtility du = new DbUtility(conPSWS, __log);
+				DbUtility du = new DbUtility(conn, __log);
 				DataTable dtbl = du.GetDataAndCloseConnection(sSql);
 				if (dtbl != null && dtbl.Rows.Count > 0 && !dtbl.Rows[0].IsNull("MsgSchema"))
 				{
@@ -1026,9 +1026,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			finally
 			{
-				if (conPSWS.State == ConnectionState.Open)
+				if (conn.State == ConnectionState.Open)
 				{
-					conPSWS.Close();
+					conn.Close();
 				}
 			}
 		}
@@ -1051,13 +1051,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 base.SetError(sSessionID, "GetMsgSchemaForIBByAppTagID", "iAppTagID不能为负值");
                 return null;
             }
-            SqlConnection conPSWS = new SqlConnection(__sDbConStr);
+            SqlConnection conn = new SqlConnection(__sDbConStr);
 
             try
             {
                 string sSql = string.Format("SELECT MsgSchema FROM V_MOMSrvDesc WITH (NOLOCK) WHERE AppTagID={0}", iAppTagID );
 
-                DbUtility du = new DbUtility(conPSWS, __log);
+                DbUtility du = new DbUtility(conn, __log);
                 DataTable dtbl = du.GetDataAndCloseConnection(sSql);
                 if (dtbl != null && dtbl.Rows.Count > 0 && !dtbl.Rows[0].IsNull("MsgSchema"))
                 {
@@ -1075,9 +1075,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             finally
             {
-                if (conPSWS.State == ConnectionState.Open)
+                if (conn.State == ConnectionState.Open)
                 {
-                    conPSWS.Close();
+                    conn.Close();
                 }
             }
         }
@@ -1104,13 +1104,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 base.SetError(sSessionID, "GetMsgTypeExPropertiesForIB", sError);
                 return null;
             }
-            SqlConnection conPSWS = new SqlConnection(__sDbConStr);
+            SqlConnection conn = new SqlConnection(__sDbConStr);
 
             try
             {
                 string sSql = string.Format("SELECT ExtendProperties FROM IB_MsgType WHERE ID={0}", iMsgTypeID);
 
-                DbUtility du = new DbUtility(conPSWS, __log);
+                DbUtility du = new DbUtility(conn, __log);
                 DataTable dtbl = du.GetDataAndCloseConnection(sSql);
                 if (dtbl != null && dtbl.Rows.Count > 0 && !dtbl.Rows[0].IsNull("ExtendProperties"))
                 {
@@ -1132,9 +1132,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             finally
             {
-                if (conPSWS.State == ConnectionState.Open)
+                if (conn.State == ConnectionState.Open)
                 {
-                    conPSWS.Close();
+                    conn.Close();
                 }
             }
         }

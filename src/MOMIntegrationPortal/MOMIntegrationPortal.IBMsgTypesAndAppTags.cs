@@ -16,27 +16,26 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
         [WebMethod]
         public string GetMsgTypeExPropertyForIB(int iMsgTypeID, string sKey, string sSessionID)
         {
-            string sMsgTypeExProperty = "";
             string sRet = GetMsgTypeExPropertiesForIB(iMsgTypeID, sSessionID);
             if (sRet != null && sRet != "")
             {
                 try
                 {
-                    XmlDocument MsgTypeExProperty = new XmlDocument();
-                    MsgTypeExProperty.LoadXml(sRet);
+                    XmlDocument xmlExProperties = new XmlDocument();
+                    xmlExProperties.LoadXml(sRet);
                     string path = "/momExtendProperties/item[@key='" + sKey + "']";
-                    XmlNode root = MsgTypeExProperty.DocumentElement.SelectSingleNode(path);
-                    if (root == null)
+                    XmlNode xmlItem = xmlExProperties.DocumentElement.SelectSingleNode(path);
+                    if (xmlItem == null)
                     {
                         SetError(sSessionID, "GetMsgTypeExPropertyForIB", "不存在该扩展属性" + sKey);
                         return null;
                     }
-                    if (root.Attributes["value"] == null)
+                    if (xmlItem.Attributes["value"] == null)
                     {
                         SetError(sSessionID, "GetMsgTypeExPropertyForIB", "不存在该扩展属性" + sKey);
                         return null;
                     }
-                    return root.Attributes["value"].Value;
+                    return xmlItem.Attributes["value"].Value;
                 }
                 catch (Exception e)
                 {
@@ -47,8 +46,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             else
             {
-                sMsgTypeExProperty = "ExtendProperties字段值为空.";
-                SetError(sSessionID, "GetMsgTypeExPropertyForIB", sMsgTypeExProperty);
+                SetError(sSessionID, "GetMsgTypeExPropertyForIB", "ExtendProperties字段值为空.");
                 return null;
             }
         }
@@ -222,12 +220,12 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 					sSQL = "UPDATE IB_MsgType SET ExtendProperties=@EP WHERE ID=@ID";
 					if(cn.State!=ConnectionState.Open)
 						cn.Open();
-					SqlCommand cmdMS = new SqlCommand(sSQL,cn);
-					cmdMS.Parameters.Add("@ID",SqlDbType.Int,4);
-					cmdMS.Parameters.Add("@EP",SqlDbType.NText,sExtendProperties.Length);
-					cmdMS.Parameters["@ID"].Value = iMsgTypeID;
-					cmdMS.Parameters["@EP"].Value = sExtendProperties;
-					cmdMS.ExecuteNonQuery();
+					SqlCommand cmdEP = new SqlCommand(sSQL,cn);
+					cmdEP.Parameters.Add("@ID",SqlDbType.Int,4);
+					cmdEP.Parameters.Add("@EP",SqlDbType.NText,sExtendProperties.Length);
+					cmdEP.Parameters["@ID"].Value = iMsgTypeID;
+					cmdEP.Parameters["@EP"].Value = sExtendProperties;
+					cmdEP.ExecuteNonQuery();
 				}
 
 				cn.Close();
@@ -432,12 +430,12 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			{
 				String sSQL = "";
 				sSQL = string.Format("USE QUABETIA;DELETE FROM IB_MsgType WHERE MsgType=@MsgType AND AppTypeID={0}", iAppTypeID);
-				SqlConnection PreFixCon = new SqlConnection(__sDbConStr);
-				SqlCommand mycmdPre = new SqlCommand(sSQL, PreFixCon);
-				mycmdPre.Parameters.AddWithValue("@MsgType", sMsgType);
-				PreFixCon.Open();
-				mycmdPre.ExecuteNonQuery();
-				PreFixCon.Close();
+				SqlConnection conDelete = new SqlConnection(__sDbConStr);
+				SqlCommand cmdDelete = new SqlCommand(sSQL, conDelete);
+				cmdDelete.Parameters.AddWithValue("@MsgType", sMsgType);
+				conDelete.Open();
+				cmdDelete.ExecuteNonQuery();
+				conDelete.Close();
 				if(iMsgFilterID<=0)
 				{
 					sSQL = string.Format("USE QUABETIA;INSERT INTO IB_MsgType(MsgType,FriendName,AppTypeID,MsgTypeCategoryID,Description,Customize) VALUES(@MsgType,@FriendName,{0},{1},@Des,{2});SELECT @@identity"
@@ -449,22 +447,22 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 						, iAppTypeID , iMsgCategoryID , iMsgFilterID , (bCustomize ? "1" : "0"));
 				}
 				
-				SqlCommand mycmd=new SqlCommand(sSQL,cn);
-				mycmd.Parameters.AddWithValue("@MsgType", sMsgType);
-				mycmd.Parameters.AddWithValue("@FriendName", sFriendName);
-				mycmd.Parameters.AddWithValue("@Des", sDes ?? "");
+				SqlCommand cmd=new SqlCommand(sSQL,cn);
+				cmd.Parameters.AddWithValue("@MsgType", sMsgType);
+				cmd.Parameters.AddWithValue("@FriendName", sFriendName);
+				cmd.Parameters.AddWithValue("@Des", sDes ?? "");
 				if (_momDBTrans != null)
 				{
-					mycmd.Transaction = _momDBTrans;
+					cmd.Transaction = _momDBTrans;
 				}
                 else if (cn.State == ConnectionState.Closed)
                 {
                     cn.Open();
                 }
 
-				SqlDataAdapter mydda=new SqlDataAdapter(mycmd);
+				SqlDataAdapter da=new SqlDataAdapter(cmd);
 				DataTable retTable=new DataTable();
-				mydda.Fill(retTable);
+				da.Fill(retTable);
 				if(retTable!=null && retTable.Rows.Count>0)
 				{
 					int nRetID=int.Parse(retTable.Rows[0][0].ToString());
@@ -491,20 +489,20 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 					if (sExtendProperties!=null)
 					{
 						sSQL = "USE QUABETIA;UPDATE IB_MsgType SET ExtendProperties=@EP WHERE ID=@ID";
-						SqlCommand cmdMS=new SqlCommand(sSQL,cn);
+						SqlCommand cmdEP=new SqlCommand(sSQL,cn);
 						if (_momDBTrans != null)
 						{
-							cmdMS.Transaction = _momDBTrans;
+							cmdEP.Transaction = _momDBTrans;
 						}
                         else if (cn.State == ConnectionState.Closed)
                         {
 						    cn.Open();
                         }
-						cmdMS.Parameters.Add("@ID",SqlDbType.Int,4);
-						cmdMS.Parameters.Add("@EP",SqlDbType.NText,sExtendProperties.Length);
-						cmdMS.Parameters["@ID"].Value=nRetID;
-						cmdMS.Parameters["@EP"].Value=sExtendProperties;
-						cmdMS.ExecuteNonQuery();
+						cmdEP.Parameters.Add("@ID",SqlDbType.Int,4);
+						cmdEP.Parameters.Add("@EP",SqlDbType.NText,sExtendProperties.Length);
+						cmdEP.Parameters["@ID"].Value=nRetID;
+						cmdEP.Parameters["@EP"].Value=sExtendProperties;
+						cmdEP.ExecuteNonQuery();
 					}
 
 
@@ -699,12 +697,12 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				if (sExtendProperties!=null)
 				{
 					sSQL = "UPDATE IB_AppTag SET ExtendProperties=@EP WHERE ID=@ID";
-					SqlCommand cmdMS=new SqlCommand(sSQL , cn);
-					cmdMS.Parameters.Add("@ID" , SqlDbType.Int , 4);
-					cmdMS.Parameters.Add("@EP" , SqlDbType.NText , sExtendProperties.Length);
-					cmdMS.Parameters["@ID"].Value=iAppTagID;
-					cmdMS.Parameters["@EP"].Value=sExtendProperties;
-					cmdMS.ExecuteNonQuery();
+					SqlCommand cmdEP=new SqlCommand(sSQL , cn);
+					cmdEP.Parameters.Add("@ID" , SqlDbType.Int , 4);
+					cmdEP.Parameters.Add("@EP" , SqlDbType.NText , sExtendProperties.Length);
+					cmdEP.Parameters["@ID"].Value=iAppTagID;
+					cmdEP.Parameters["@EP"].Value=sExtendProperties;
+					cmdEP.ExecuteNonQuery();
 				}
 
 				cn.Close();
@@ -754,17 +752,17 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				//开启事务
 				trans = cn.BeginTransaction();
 				string sSQL = string.Format("delete from IB_MsgType where ID in (select MsgTypeID from IB_AppTag_MsgType where AppTagID={0})", iAppTagID.ToString());
-				SqlCommand MyCommand = new SqlCommand(sSQL, cn, trans);
-				MyCommand.ExecuteNonQuery();
+				SqlCommand cmd = new SqlCommand(sSQL, cn, trans);
+				cmd.ExecuteNonQuery();
 				sSQL = "DELETE FROM IB_AppTag_MsgType WHERE AppTagID=" + iAppTagID.ToString();
-				MyCommand.CommandText = sSQL;
-				MyCommand.ExecuteNonQuery();
+				cmd.CommandText = sSQL;
+				cmd.ExecuteNonQuery();
 				sSQL = "DELETE FROM IB_EndPoint WHERE AppTagID=" + iAppTagID.ToString();
-				MyCommand.CommandText = sSQL;
-				MyCommand.ExecuteNonQuery();
+				cmd.CommandText = sSQL;
+				cmd.ExecuteNonQuery();
 				sSQL = "DELETE FROM IB_AppTag WHERE ID=" + iAppTagID.ToString();
-				MyCommand.CommandText = sSQL;
-				MyCommand.ExecuteNonQuery();
+				cmd.CommandText = sSQL;
+				cmd.ExecuteNonQuery();
 				trans.Commit();
 				cn.Close();
 				return true;

@@ -70,7 +70,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 //************************入参检查-end********************
                 //OriginAppSys
-                int iOrgnAppSysID = MsgDBHelper1.ConvertEntityTagToAppSysID(sOriginEntity);
+                int iOrgnAppSysID = MsgHelper.ConvertEntityTagToAppSysID(sOriginEntity);
                 if (iOrgnAppSysID <= 0)
                 {
                     ret = string.Format("SubscibeByNewConsumer：没有源应用系统信息[AppSys={0}]", sOriginEntity);
@@ -80,7 +80,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
 
                 //OriginAppType
-                int iOrgnAppTypeID = MsgDBHelper1.ConvertAppTypeToAppTypeID(iOrgnAppSysID, sOriginAppType);
+                int iOrgnAppTypeID = MsgHelper.ConvertAppTypeToAppTypeID(iOrgnAppSysID, sOriginAppType);
                 if (iOrgnAppTypeID <= 0)
                 {
                     ret = string.Format("SubscibeByNewConsumer：没有源应用类型信息[AppType={0}", sOriginAppType);
@@ -91,7 +91,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
 
                 //OriginMsgType
-                int iOrgnMsgTypeID = MsgDBHelper1.ConvertMsgTypeToMsgTypeID(iOrgnAppTypeID, sOriginMsgType);
+                int iOrgnMsgTypeID = MsgHelper.ConvertMsgTypeToMsgTypeID(iOrgnAppTypeID, sOriginMsgType);
                 if (iOrgnMsgTypeID <= 0)
                 {
                     ret = string.Format("SubscibeByNewConsumer：没有源消息类型信息[MsgType={0}", sOriginMsgType);
@@ -105,11 +105,11 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 int iOrgnAppTagID = -1;
                 if (sOriginAppTag != null && sOriginAppTag.Trim().Length > 0)
                 {
-                    iOrgnAppTagID = MsgDBHelper1.ConvertAppTagToAppTagID(iOrgnAppTypeID, sOriginAppTag);
+                    iOrgnAppTagID = MsgHelper.ConvertAppTagToAppTagID(iOrgnAppTypeID, sOriginAppTag);
                 }
 
                 //TargetAppSys
-                int iTgetAppSysID = MsgDBHelper1.ConvertEntityTagToAppSysID(sTargetEntity);
+                int iTgetAppSysID = MsgHelper.ConvertEntityTagToAppSysID(sTargetEntity);
                 if (iTgetAppSysID <= 0)
                 {
                     ret = string.Format("SubscibeByNewConsumer：没有目标端点信息[AppSys={0};ID={1}]", sTargetEntity, iTgetAppSysID);
@@ -119,7 +119,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
 
                 //TargetAppType
-                int iTgetAppTypeID = MsgDBHelper1.ConvertAppTypeToAppTypeID(iTgetAppSysID, sTargetAppType);
+                int iTgetAppTypeID = MsgHelper.ConvertAppTypeToAppTypeID(iTgetAppSysID, sTargetAppType);
                 if (iTgetAppTypeID <= 0)
                 {
                     ret = string.Format("SubscibeByNewConsumer：没有目标端点信息[AppType={0};ID={1}]", sTargetAppType, iTgetAppTypeID);
@@ -129,7 +129,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
 
                 //TargetAppTag
-                int iTgetAppTagID = MsgDBHelper1.ConvertAppTagToAppTagID(iTgetAppTypeID, sTargetAppTag);
+                int iTgetAppTagID = MsgHelper.ConvertAppTagToAppTagID(iTgetAppTypeID, sTargetAppTag);
                 if (iTgetAppTagID <= 0)
                 {
                     ret = string.Format("SubscibeByNewConsumer：没有目标应用标识信息[AppTag={0}", sTargetAppTag);
@@ -139,8 +139,8 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
 
                 //TargetAppEndPoint
-                string iTgetEndPointID = this.GetAppEndPointId(iTgetAppTagID);
-                if (iTgetEndPointID == null)
+                string sTgetEndPointID = this.GetAppEndPointId(iTgetAppTagID);
+                if (sTgetEndPointID == null)
                 {
                     ret = string.Format("SubscibeByNewConsumer：没有目标端点信息[AppTag={0};ID={1}]", sTargetAppTag, iTgetAppTagID);
                     SetError(sSessionID, "SubscibeByNewConsumer", ret);
@@ -149,8 +149,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
 
                 //目标消息类型
-                int iTargetMsgTypeID = -1;
-                iTargetMsgTypeID = MsgDBHelper1.ConvertMsgTypeToMsgTypeID(iTgetAppTypeID, sTargetMsgType);
+                int iTargetMsgTypeID = MsgHelper.ConvertMsgTypeToMsgTypeID(iTgetAppTypeID, sTargetMsgType);
                 if (iTargetMsgTypeID <= 0)
                 {
                     int iMsgTypeCategoryID = this.GetFirstMsgTypeCategoryId();
@@ -194,17 +193,17 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                     }
                 }                
                 //唯一性检查
-                string fonReturn = null;
+                string sSameChannelID = null;
                 if (!CheckUniqueForIB(
                         iOrgnAppSysID, iOrgnAppTypeID, iOrgnAppTagID, iOrgnMsgTypeID,
                         iTgetAppSysID, iTgetAppTypeID, iTgetAppTagID, iTargetMsgTypeID,
-                        out fonReturn, sSessionID))
+                        out sSameChannelID, sSessionID))
                 {
                     //已存在相同的消息通道时先删除，删除失败则返回已有的消息通道ID
-                    bool bRet = DeleteMsgChannelForIB2(fonReturn, sSessionID);
+                    bool bRet = DeleteMsgChannelForIBInTransaction(sSameChannelID, sSessionID);
                     if (!bRet)
                     {
-                        return fonReturn;
+                        return sSameChannelID;
                     }
                     
                 }
@@ -217,14 +216,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                     {
                         XmlDocument xmlFilterExpression = new XmlDocument();
                         xmlFilterExpression.LoadXml(sFilterExpression);
-                        ConditionExpressionsFilter fter = new ConditionExpressionsFilter(new CommonDatas(null));
-                        if (fter.Init(xmlFilterExpression))
+                        ConditionExpressionsFilter oFilter = new ConditionExpressionsFilter(new CommonDatas(null));
+                        if (oFilter.Init(xmlFilterExpression))
                         {
-                            if (fter.Expression.Script != null)
+                            if (oFilter.Expression.Script != null)
                             {
-                                if (fter.Expression.Script.Interpreter.Type == EnumInterpreterType.XPath)
+                                if (oFilter.Expression.Script.Interpreter.Type == EnumInterpreterType.XPath)
                                 {
-                                    XPath xPath = (XPath)fter.Expression.Script.Script;
+                                    XPath xPath = (XPath)oFilter.Expression.Script.Script;
                                     if (xPath != null)
                                     {
                                         if (xPath.NameSpaces == null)
@@ -234,16 +233,16 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                                         if (xPath.NameSpaces.Count == 0)
                                         {
                                             //检查xpath中是否有名称空间前缀
-                                            int i1 = xPath.Value.IndexOf(":");
-                                            if (i1 >= 0)
+                                            int iColonIndex = xPath.Value.IndexOf(":");
+                                            if (iColonIndex >= 0)
                                             {
                                                 string xmlSchemas = GetMsgSchemaForIB(iOrgnMsgTypeID, sSessionID);
                                                 if (xmlSchemas != null && xmlSchemas.Length > 0)
                                                 {
-                                                    System.Collections.Hashtable ht1 = Common.XPath.NamespaceUtil.QueryScalarWithExpression(xmlSchemas, xPath.Value);
-                                                    if (ht1 != null && ht1.Count > 0)
+                                                    Hashtable htNameSpaces = Common.XPath.NamespaceUtil.QueryScalarWithExpression(xmlSchemas, xPath.Value);
+                                                    if (htNameSpaces != null && htNameSpaces.Count > 0)
                                                     {
-                                                        xPath.NameSpaces = ht1;
+                                                        xPath.NameSpaces = htNameSpaces;
                                                     }
                                                 }
                                             }
@@ -252,14 +251,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                                 }                            
                             }
                         }
-                        XmlDocument xmlFilterExpression2 = new XmlDocument();
-                        xmlFilterExpression2.AppendChild(fter.ToXmlNode(xmlFilterExpression2));
-                        sFilterExpression = xmlFilterExpression2.OuterXml;
+                        XmlDocument xmlNewFilterExpression = new XmlDocument();
+                        xmlNewFilterExpression.AppendChild(oFilter.ToXmlNode(xmlNewFilterExpression));
+                        sFilterExpression = xmlNewFilterExpression.OuterXml;
                     }
-                    catch (Exception ex1)
+                    catch (Exception ex)
                     {
-                        this.SetError(sSessionID, "SubscibeByNewConsumer", ex1.Message);
-                        this.__log.WriteDebug(ex1.StackTrace + ex1.Message);
+                        this.SetError(sSessionID, "SubscibeByNewConsumer", ex.Message);
+                        this.__log.WriteDebug(ex.StackTrace + ex.Message);
                     }
                 }                
                 //**********************处理MsgFilter.xml-end***************
@@ -267,7 +266,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                                         iOrgnAppSysID, iOrgnAppTypeID, iOrgnAppTagID, iOrgnMsgTypeID,
                                         iTgetAppSysID, iTgetAppTypeID, iTgetAppTagID, iTargetMsgTypeID,
                                         true, false, iMsgFilterID, sFilterExpression, 
-                                        "", iTgetEndPointID, "", sExtendProperties, "", sSessionID))
+                                        "", sTgetEndPointID, "", sExtendProperties, "", sSessionID))
                 {
                     return sMsgChannelID;
                 }
@@ -287,15 +286,15 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 __log.WriteDebug(errorMsg);
                 return null;
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
                 if (IsExternalDBConnection)
                 {
                     //非AIF场景
-                    throw e1;
+                    throw ex;
                 }
-                SetError(sSessionID, "SubscibeByNewConsumer", e1.Message);
-                __log.WriteDebug(e1.StackTrace + e1.Message);
+                SetError(sSessionID, "SubscibeByNewConsumer", ex.Message);
+                __log.WriteDebug(ex.StackTrace + ex.Message);
                 return null;
             }
         }
@@ -318,9 +317,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 return null;
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                __log.WriteDebug(e1.StackTrace + e1.Message);
+                __log.WriteDebug(ex.StackTrace + ex.Message);
                 return null;
             }
             finally
@@ -350,9 +349,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 return -1;
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                __log.WriteDebug(e1.StackTrace + e1.Message);
+                __log.WriteDebug(ex.StackTrace + ex.Message);
                 return -1;
             }
             finally
@@ -382,9 +381,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 return -1;
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                __log.WriteDebug(e1.StackTrace + e1.Message);
+                __log.WriteDebug(ex.StackTrace + ex.Message);
                 return -1;
             }
             finally
@@ -401,15 +400,15 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
         {
             try
             {
-                int iAppSysID = MsgDBHelper1.ConvertEntityTagToAppSysID(sEntityTag);
-                int iAppTypeID = MsgDBHelper1.ConvertAppTypeToAppTypeID(iAppSysID, sAppType);
-                int iMsgTypeID = MsgDBHelper1.ConvertMsgTypeToMsgTypeID(iAppTypeID, sMsgType);
+                int iAppSysID = MsgHelper.ConvertEntityTagToAppSysID(sEntityTag);
+                int iAppTypeID = MsgHelper.ConvertAppTypeToAppTypeID(iAppSysID, sAppType);
+                int iMsgTypeID = MsgHelper.ConvertMsgTypeToMsgTypeID(iAppTypeID, sMsgType);
                 return GetMsgSchemaForIB(iMsgTypeID, sSessionID);
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                this.SetError(sSessionID, "GetMsgSchemaByMsgEntity", e1.Message);
-                this.__log.WriteDebug(e1.StackTrace + e1.Message);
+                this.SetError(sSessionID, "GetMsgSchemaByMsgEntity", ex.Message);
+                this.__log.WriteDebug(ex.StackTrace + ex.Message);
                 return null;
             }
         }
@@ -428,16 +427,16 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 DataTable dt = dbUtil.GetDataAndCloseConnection(sSql);
                 if (dt != null && dt.Rows.Count > 0)
                 {
-                    DataSet dataSet1 = new DataSet();
-                    dataSet1.Tables.Add(dt);
-                    return dataSet1;
+                    DataSet ds = new DataSet();
+                    ds.Tables.Add(dt);
+                    return ds;
                 }
                 return null;
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                this.SetError(sSessionID, "GetData", e1.Message);
-                this.__log.WriteDebug(e1.StackTrace + e1.Message);
+                this.SetError(sSessionID, "GetData", ex.Message);
+                this.__log.WriteDebug(ex.StackTrace + ex.Message);
                 return null;
             }
             finally
@@ -460,17 +459,17 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             try
             {
                 Common.DB.DbUtility dbUtil = new Common.DB.DbUtility(con, __log);
-                int i1 = dbUtil.ExecuteNonQueryAndCloseConnection(sSql);
-                if (i1 <= 0)
+                int iRet = dbUtil.ExecuteNonQueryAndCloseConnection(sSql);
+                if (iRet <= 0)
                 {
                     return false;
                 }
                 return true;
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                this.SetError(sSessionID, "ExecuteNonQuery", e1.Message);
-                this.__log.WriteDebug(e1.StackTrace + e1.Message);
+                this.SetError(sSessionID, "ExecuteNonQuery", ex.Message);
+                this.__log.WriteDebug(ex.StackTrace + ex.Message);
                 return false;
             }
             finally
@@ -502,10 +501,10 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 dbUtil.ExecuteProcedureAndCloseConnection(procedureName, paras);
                 return true;
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                this.SetError(sSessionID, "DeleteMsgTypeForWF", e1.Message);
-                this.__log.WriteDebug(e1.StackTrace + e1.Message);
+                this.SetError(sSessionID, "DeleteMsgTypeForWF", ex.Message);
+                this.__log.WriteDebug(ex.StackTrace + ex.Message);
                 return false;
             }
             finally
@@ -520,10 +519,10 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
         [WebMethod]
         public bool TerminateMessagePublish(string msgId, string sSessionID)
         {
-            if (MsgDBHelper1 != null)
+            if (MsgHelper != null)
             {
                 string sDescription="";
-                bool bSuccess = MsgDBHelper1.TerminateMessagePublish(msgId, out sDescription);
+                bool bSuccess = MsgHelper.TerminateMessagePublish(msgId, out sDescription);
                 if (!bSuccess)
                 {
                     SetError(sSessionID, "TerminateMessagePublish", sDescription);
@@ -544,9 +543,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
         [WebMethod]
         public bool CleanInvalidMessages(string sSessionID)
         {
-            if (MsgDBHelper1 != null)
+            if (MsgHelper != null)
             {                
-                MsgDBHelper1.CleanInvalidMessage(0);
+                MsgHelper.CleanInvalidMessage(0);
                 return true;
             }
             else
@@ -561,10 +560,10 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             if (MsgChannelHelper != null)
             {
                 MsgChannelHelper.CleanInvalidChannels();
-                if (MsgDBHelper1 != null)
+                if (MsgHelper != null)
                 {
                     //清信道的同时，把工作流的除首尾节点之外的转节点删除。
-                    MsgDBHelper1.DelWFMsgType();
+                    MsgHelper.DelWFMsgType();
                 }
                 return true;
             }
@@ -577,10 +576,10 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
         [WebMethod]
         public string GetPubMsgContent(string msgId, string sSessionID)
         {
-            if (MsgDBHelper1 != null)
+            if (MsgHelper != null)
             {
                 string sDescription="";
-                MOMMessage msg = MsgDBHelper1.GetPubMsg(msgId, false, out sDescription);
+                MOMMessage msg = MsgHelper.GetPubMsg(msgId, false, out sDescription);
                 if (msg != null)
                 {
                     msg.SetValidate();
@@ -644,38 +643,38 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                     os += string.Format("select @MsgTypeID=ID from IB_MsgType where MsgType='{0}' and AppTypeID=@AppTypeID \r\n", EscapeSqlLiteral(msgType));
                     os += "if @MsgTypeID is null \r\n";
                     os += "begin \r\n";
-                    string s1 = this.GetMsgSchemaForIB(msgTypeID, sSessionID);
-                    if (!string.IsNullOrEmpty(s1))
+                    string sMsgSchema = this.GetMsgSchemaForIB(msgTypeID, sSessionID);
+                    if (!string.IsNullOrEmpty(sMsgSchema))
                     {
-                        s1 = s1.Replace("'", "''");
+                        sMsgSchema = sMsgSchema.Replace("'", "''");
                     }
                     else
                     {
-                        s1 = "";
+                        sMsgSchema = "";
                     }
-                    string s2 = this.GetMsgTypeExPropertiesForIB(msgTypeID, sSessionID);
-                    if (!string.IsNullOrEmpty(s2))
+                    string sMsgTypeExProp = this.GetMsgTypeExPropertiesForIB(msgTypeID, sSessionID);
+                    if (!string.IsNullOrEmpty(sMsgTypeExProp))
                     {
-                        s2 = s2.Replace("'", "''");
+                        sMsgTypeExProp = sMsgTypeExProp.Replace("'", "''");
                     }
                     else
                     {
-                        s2 = "";
+                        sMsgTypeExProp = "";
                     }
-                    os += string.Format("insert into IB_MsgType(MsgType,FriendName,MsgSchema,AppTypeID,MsgTypeCategoryID,MsgFilterID,ExtendProperties,Customize) \r\n values('{0}','{1}','{2}',@AppTypeID,@MsgTypeCategoryID,@MsgFilterID,'{3}',{4}) \r\n", EscapeSqlLiteral(msgType), EscapeSqlLiteral(msgTypeName), s1, s2, bCustomize ? "1" : "0");
+                    os += string.Format("insert into IB_MsgType(MsgType,FriendName,MsgSchema,AppTypeID,MsgTypeCategoryID,MsgFilterID,ExtendProperties,Customize) \r\n values('{0}','{1}','{2}',@AppTypeID,@MsgTypeCategoryID,@MsgFilterID,'{3}',{4}) \r\n", EscapeSqlLiteral(msgType), EscapeSqlLiteral(msgTypeName), sMsgSchema, sMsgTypeExProp, bCustomize ? "1" : "0");
                     os += "end \r\n";
                     os += "else \r\n";
                     os += "begin \r\n";
-                    os += string.Format("update IB_MsgType set MsgSchema='{0}',ExtendProperties='{1}',Customize={2} where ID=@MsgTypeID \r\n", s1, s2, bCustomize ? "1" : "0");
+                    os += string.Format("update IB_MsgType set MsgSchema='{0}',ExtendProperties='{1}',Customize={2} where ID=@MsgTypeID \r\n", sMsgSchema, sMsgTypeExProp, bCustomize ? "1" : "0");
                     os += "end \r\n";
                     os += "go \r\n";
                     return os;
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                this.SetError(sSessionID, "CreateMsgTypeSQL", e1.Message);
-                this.__log.WriteDebug(e1.StackTrace + e1.Message);
+                this.SetError(sSessionID, "CreateMsgTypeSQL", ex.Message);
+                this.__log.WriteDebug(ex.StackTrace + ex.Message);
                 return "";
             }
             finally

@@ -16,20 +16,20 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 	/// </summary>
 	public partial class MOMIntegrationPortal:WebServiceBase,IMOMIntegrationPortal,IMOMBaseSetting,ISystemIntegration
 	{
-		MsgDBHelper _msgDb1=null;
+		MsgDBHelper _msgHelper=null;
 		MsgChannelDBHelper _msgChannelHelper=null;
 		SqlConnection _momDBCon=null;
 		SqlTransaction _momDBTrans=null;
 
-		private MsgDBHelper MsgDBHelper1 
+		private MsgDBHelper MsgHelper 
 		{
 			get 
 			{
-				if(_msgDb1==null) 
+				if(_msgHelper==null) 
 				{
-					_msgDb1 = new MsgDBHelper(__log, __sDbConStr);
+					_msgHelper = new MsgDBHelper(__log, __sDbConStr);
 				}
-				return _msgDb1;
+				return _msgHelper;
 			}
 		}
 		
@@ -964,7 +964,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 		/// 根据集成系统ID获得其所管理的消息类型
 		/// </summary>
 		[WebMethod]
-		public System.Data.DataSet GetMsgTypesForAppTag(int iAppTagID,string sSessionID)
+		public DataSet GetMsgTypesForAppTag(int iAppTagID,string sSessionID)
 		{
 			if(!__bInit)return null;
 			if(iAppTagID <=0 ){
@@ -1002,7 +1002,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 		}
 		
 		[WebMethod]
-		public System.Data.DataSet GetMsgTypeForMOMService(int iAppTagID,string sSessionID)
+		public DataSet GetMsgTypeForMOMService(int iAppTagID,string sSessionID)
 		{
 			if(!__bInit)return null;
 			if(iAppTagID <=0 )
@@ -1040,7 +1040,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 		}
 
 		[WebMethod]
-		public System.Data.DataSet GetAppTagsForMsgType(int iMsgTypeID, string sSessionID)
+		public DataSet GetAppTagsForMsgType(int iMsgTypeID, string sSessionID)
 		{
 			if(!__bInit)return null;
 			if(iMsgTypeID <=0 )
