@@ -106,7 +106,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					base.SetError(sSessionID, "ModifyAppSystem", e.Message.ToString());
+					base.SetError(sSessionID, "ModifyAppSystem", e.Message);
 				}
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
@@ -114,7 +114,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch (Exception e)
 			{
-				base.SetError(sSessionID, "ModifyAppSystem", e.Message.ToString());
+				base.SetError(sSessionID, "ModifyAppSystem", e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
 			}
@@ -180,7 +180,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					base.SetError(sSessionID, "DeleteAppType", e.Message.ToString());
+					base.SetError(sSessionID, "DeleteAppType", e.Message);
 				}
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
@@ -188,7 +188,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch (Exception e)
 			{
-				base.SetError(sSessionID, "DeleteAppType", e.Message.ToString());
+				base.SetError(sSessionID, "DeleteAppType", e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
 			}
@@ -265,7 +265,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					base.SetError(sSessionID, "AppendAppType", e.Message.ToString());
+					base.SetError(sSessionID, "AppendAppType", e.Message);
 				}
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return -1;
@@ -273,7 +273,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch (Exception e)
 			{
-				base.SetError(sSessionID, "AppendAppType", e.Message.ToString());
+				base.SetError(sSessionID, "AppendAppType", e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return -1;
 			}
@@ -358,7 +358,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					base.SetError(sSessionID, "AppendSubAppType", e.Message.ToString());
+					base.SetError(sSessionID, "AppendSubAppType", e.Message);
 				}
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return -1;
@@ -366,7 +366,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch (Exception e)
 			{
-				base.SetError(sSessionID, "AppendSubAppType", e.Message.ToString());
+				base.SetError(sSessionID, "AppendSubAppType", e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return -1;
 			}
@@ -441,7 +441,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					base.SetError(sSessionID, "AppendAppSystem", e.Message.ToString());
+					base.SetError(sSessionID, "AppendAppSystem", e.Message);
 				}
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return -1;
@@ -449,7 +449,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch (Exception e)
 			{
-				base.SetError(sSessionID, "AppendAppSystem", e.Message.ToString());
+				base.SetError(sSessionID, "AppendAppSystem", e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return -1;
 			}
@@ -615,7 +615,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    base.SetError(sSessionID, "AppendMsgTypeCategories", e.Message.ToString());
+                    base.SetError(sSessionID, "AppendMsgTypeCategories", e.Message);
                 }
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return -1;
@@ -623,7 +623,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             catch (Exception e)
             {
-                base.SetError(sSessionID, "AppendMsgTypeCategories", e.Message.ToString());
+                base.SetError(sSessionID, "AppendMsgTypeCategories", e.Message);
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return -1;
             }
@@ -712,14 +712,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    base.SetError(sSessionID, "ModifyMsgTypeCategories", e.Message.ToString());
+                    base.SetError(sSessionID, "ModifyMsgTypeCategories", e.Message);
                 }
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return false;
             }
             catch (Exception e)
             {
-                base.SetError(sSessionID, "ModifyMsgTypeCategories", e.Message.ToString());
+                base.SetError(sSessionID, "ModifyMsgTypeCategories", e.Message);
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return false;
             }
@@ -784,14 +784,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    base.SetError(sSessionID, "DeleteMsgTypeCategories", e.Message.ToString());
+                    base.SetError(sSessionID, "DeleteMsgTypeCategories", e.Message);
                 }
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return false;
             }
             catch (Exception e)
             {
-                base.SetError(sSessionID, "DeleteMsgTypeCategories", e.Message.ToString());
+                base.SetError(sSessionID, "DeleteMsgTypeCategories", e.Message);
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return false;
             }
@@ -897,7 +897,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					base.SetError(sSessionID, "AppendMsgType", e.Message.ToString());
+					base.SetError(sSessionID, "AppendMsgType", e.Message);
 				}
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return -1;
@@ -905,7 +905,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch (Exception e)
 			{
-				base.SetError(sSessionID, "AppendMsgType", e.Message.ToString());
+				base.SetError(sSessionID, "AppendMsgType", e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return -1;
 			}
@@ -1091,7 +1091,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					base.SetError(sSessionID, "DeleteAppTag", e.Message.ToString());
+					base.SetError(sSessionID, "DeleteAppTag", e.Message);
 				}
 				__log.WriteDebug(e.StackTrace+e.Message);
 				if (trans!=null)
@@ -1102,7 +1102,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch (Exception e)
 			{
-				base.SetError(sSessionID, "DeleteAppTag", e.Message.ToString());
+				base.SetError(sSessionID, "DeleteAppTag", e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				if(trans!=null)
 				{

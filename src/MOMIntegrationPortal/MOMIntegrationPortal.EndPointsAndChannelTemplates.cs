@@ -50,13 +50,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             catch (SqlException eSql)
             {
-                SetError(sSessionID, "DeleteProtocol", eSql.Message.ToString());
+                SetError(sSessionID, "DeleteProtocol", eSql.Message);
                 __log.WriteDebug(eSql.StackTrace + eSql.Message);
                 return false;
             }
             catch (Exception e)
             {
-                SetError(sSessionID, "DeleteProtocol", e.Message.ToString());
+                SetError(sSessionID, "DeleteProtocol", e.Message);
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return false;
             }
@@ -221,14 +221,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    SetError(sSessionID, "ModifyAppEndPoint", eSql.Message.ToString());
+                    SetError(sSessionID, "ModifyAppEndPoint", eSql.Message);
                 }
                 __log.WriteDebug(eSql.StackTrace + eSql.Message);
                 return false;
             }
             catch (Exception e)
             {
-                SetError(sSessionID, "ModifyAppEndPoint", e.Message.ToString());
+                SetError(sSessionID, "ModifyAppEndPoint", e.Message);
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return false;
             }
@@ -290,14 +290,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    SetError(sSessionID, "AppendAppEndPoint", eSql.Message.ToString());
+                    SetError(sSessionID, "AppendAppEndPoint", eSql.Message);
                 }
                 __log.WriteDebug(eSql.StackTrace + eSql.Message);
                 return false;
             }
             catch (Exception e)
             {
-                SetError(sSessionID, "AppendAppEndPoint", e.Message.ToString());
+                SetError(sSessionID, "AppendAppEndPoint", e.Message);
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return false;
             }
@@ -343,13 +343,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             catch (SqlException eSql)
             {
-                SetError(sSessionID, "DeleteAppEndPoint", eSql.Message.ToString());
+                SetError(sSessionID, "DeleteAppEndPoint", eSql.Message);
                 __log.WriteDebug(eSql.StackTrace + eSql.Message);
                 return false;
             }
             catch (Exception e)
             {
-                SetError(sSessionID, "DeleteAppEndPoint", e.Message.ToString());
+                SetError(sSessionID, "DeleteAppEndPoint", e.Message);
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return false;
             }
@@ -540,14 +540,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    SetError(sSessionID, "ModifyMsgChannelTemplate", eSql.Message.ToString());
+                    SetError(sSessionID, "ModifyMsgChannelTemplate", eSql.Message);
                 }
                 __log.WriteDebug(eSql.StackTrace + eSql.Message);
                 return false;
             }
             catch (Exception e)
             {
-                SetError(sSessionID, "ModifyMsgChannelTemplate", e.Message.ToString());
+                SetError(sSessionID, "ModifyMsgChannelTemplate", e.Message);
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return false;
             }
@@ -599,14 +599,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    SetError(sSessionID, "DeleteMsgChannelTemplate", eSql.Message.ToString());
+                    SetError(sSessionID, "DeleteMsgChannelTemplate", eSql.Message);
                 }
                 __log.WriteDebug(eSql.StackTrace + eSql.Message);
                 return false;
             }
             catch (Exception e)
             {
-                SetError(sSessionID, "DeleteMsgChannelTemplate", e.Message.ToString());
+                SetError(sSessionID, "DeleteMsgChannelTemplate", e.Message);
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return false;
             }
@@ -749,14 +749,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    SetError(sSessionID, "AppendMsgChannelTemplate", eSql.Message.ToString());
+                    SetError(sSessionID, "AppendMsgChannelTemplate", eSql.Message);
                 }
                 __log.WriteDebug(eSql.StackTrace + eSql.Message);
                 return false;
             }
             catch (Exception e)
             {
-                SetError(sSessionID, "AppendMsgChannelTemplate", e.Message.ToString());
+                SetError(sSessionID, "AppendMsgChannelTemplate", e.Message);
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return false;
             }
@@ -878,14 +878,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    SetError(sSessionID, "ModifyExceptionChannelTemplate", eSql.Message.ToString());
+                    SetError(sSessionID, "ModifyExceptionChannelTemplate", eSql.Message);
                 }
                 __log.WriteDebug(eSql.StackTrace + eSql.Message);
                 return false;
             }
             catch (Exception e)
             {
-                SetError(sSessionID, "ModifyExceptionChannelTemplate", e.Message.ToString());
+                SetError(sSessionID, "ModifyExceptionChannelTemplate", e.Message);
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return false;
             }
@@ -937,14 +937,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    SetError(sSessionID, "DeleteExceptionChannelTemplate", eSql.Message.ToString());
+                    SetError(sSessionID, "DeleteExceptionChannelTemplate", eSql.Message);
                 }
                 __log.WriteDebug(eSql.StackTrace + eSql.Message);
                 return false;
             }
             catch (Exception e)
             {
-                SetError(sSessionID, "DeleteExceptionChannelTemplate", e.Message.ToString());
+                SetError(sSessionID, "DeleteExceptionChannelTemplate", e.Message);
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return false;
             }

@@ -82,13 +82,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				if(se.Number==SQLErrorCodes.UNIQUE)
 					this.SetError(sSessionID,"ModifyMsgFilter","不能输入重复的过滤器名");
 				else
-					this.SetError(sSessionID,"ModifyMsgFilter",se.Message.ToString());
+					this.SetError(sSessionID,"ModifyMsgFilter",se.Message);
 				__log.WriteDebug(se.StackTrace+se.Message);
 				return false;
 			}
 			catch(System.Exception e)
 			{
-				this.SetError(sSessionID,"ModifyMsgFilter",e.Message.ToString());
+				this.SetError(sSessionID,"ModifyMsgFilter",e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
 			}
@@ -127,13 +127,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch(SqlException se)
 			{
-				this.SetError(sSessionID,"DeleteMsgFilter",se.Message.ToString());
+				this.SetError(sSessionID,"DeleteMsgFilter",se.Message);
 				__log.WriteDebug(se.StackTrace+se.Message);
 				return false;
 			}
 			catch(System.Exception e)
 			{
-				this.SetError(sSessionID,"DeleteMsgFilter",e.Message.ToString());
+				this.SetError(sSessionID,"DeleteMsgFilter",e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
 			}
@@ -172,13 +172,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				if(se.Number==SQLErrorCodes.UNIQUE)
 					this.SetError(sSessionID,"AppendMsgFilter","不能输入重复的过滤器名");
 				else
-					this.SetError(sSessionID,"AppendMsgFilter",se.Message.ToString());
+					this.SetError(sSessionID,"AppendMsgFilter",se.Message);
 				__log.WriteDebug(se.StackTrace+se.Message);
 				return -1;
 			}
 			catch(System.Exception e)
 			{
-				this.SetError(sSessionID,"AppendMsgFilter",e.Message.ToString());
+				this.SetError(sSessionID,"AppendMsgFilter",e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return -1;
 			}
@@ -269,13 +269,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch(SqlException se)
 			{
-				this.SetError(sSessionID,"ModifyChannelProcessorType",se.Message.ToString());
+				this.SetError(sSessionID,"ModifyChannelProcessorType",se.Message);
 				__log.WriteDebug(se.StackTrace+se.Message);
 				return false;
 			}
 			catch(System.Exception e)
 			{
-				this.SetError(sSessionID,"ModifyChannelProcessorType",e.Message.ToString());
+				this.SetError(sSessionID,"ModifyChannelProcessorType",e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
 			}
@@ -317,13 +317,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				if(se.Number==SQLErrorCodes.FOREIGN_KEY)
 					this.SetError(sSessionID,"DeleteChannelProcessorType","请先删除所属的通道处理器");
 				else
-					this.SetError(sSessionID,"DeleteChannelProcessorType",se.Message.ToString());
+					this.SetError(sSessionID,"DeleteChannelProcessorType",se.Message);
 				__log.WriteDebug(se.StackTrace+se.Message);
 				return false;
 			}
 			catch(System.Exception e)
 			{
-				this.SetError(sSessionID,"DeleteChannelProcessorType",e.Message.ToString());
+				this.SetError(sSessionID,"DeleteChannelProcessorType",e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
 			}
@@ -366,13 +366,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				if(se.Number==SQLErrorCodes.UNIQUE)
 					this.SetError(sSessionID,"AppendChannelProcessorType","不能输入重复的通道处理器类型名");
 				else
-					this.SetError(sSessionID,"AppendChannelProcessorType",se.Message.ToString());
+					this.SetError(sSessionID,"AppendChannelProcessorType",se.Message);
 				__log.WriteDebug(se.StackTrace+se.Message);
 				return -1;
 			}
 			catch(System.Exception e)
 			{
-				this.SetError(sSessionID,"AppendChannelProcessorType",e.Message.ToString());
+				this.SetError(sSessionID,"AppendChannelProcessorType",e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return -1;
 			}
@@ -541,13 +541,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				if(se.Number==SQLErrorCodes.UNIQUE)
 					this.SetError(sSessionID,"ModifyChannelProcessor","不能输入重复的处理器名");
 				else
-					this.SetError(sSessionID,"ModifyChannelProcessor",se.Message.ToString());
+					this.SetError(sSessionID,"ModifyChannelProcessor",se.Message);
 				__log.WriteDebug(se.StackTrace+se.Message);
 				return false;
 			}
 			catch(System.Exception e)
 			{
-				this.SetError(sSessionID,"ModifyChannelProcessor",e.Message.ToString());
+				this.SetError(sSessionID,"ModifyChannelProcessor",e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
 			}
@@ -589,13 +589,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				if(se.Number==SQLErrorCodes.FOREIGN_KEY)
 					this.SetError(sSessionID,"DeleteChannelProcessor","请先删除相关的消息通道");
 				else
-					this.SetError(sSessionID,"DeleteChannelProcessor",se.Message.ToString());
+					this.SetError(sSessionID,"DeleteChannelProcessor",se.Message);
 				__log.WriteDebug(se.StackTrace+se.Message);
 				return false;
 			}
 			catch(System.Exception e)
 			{
-				this.SetError(sSessionID,"DeleteChannelProcessor",e.Message.ToString());
+				this.SetError(sSessionID,"DeleteChannelProcessor",e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
 			}
@@ -638,13 +638,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				if(se.Number==SQLErrorCodes.UNIQUE)
 					this.SetError(sSessionID,"AppendChannelProcessor","不能输入重复的通道处理器ID");
 				else
-					this.SetError(sSessionID,"AppendChannelProcessor",se.Message.ToString());
+					this.SetError(sSessionID,"AppendChannelProcessor",se.Message);
 				__log.WriteDebug(se.StackTrace+se.Message);
 				return false;
 			}
 			catch(System.Exception e)
 			{
-				this.SetError(sSessionID,"AppendChannelProcessor",e.Message.ToString());
+				this.SetError(sSessionID,"AppendChannelProcessor",e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
 			}
@@ -731,13 +731,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				if(se.Number==SQLErrorCodes.UNIQUE)
 					this.SetError(sSessionID,"ModifyProtocol","不能输入重复的协议编码和协议名");
 				else
-					this.SetError(sSessionID,"ModifyProtocol",se.Message.ToString());
+					this.SetError(sSessionID,"ModifyProtocol",se.Message);
 				__log.WriteDebug(se.StackTrace+se.Message);
 				return false;
 			}
 			catch(System.Exception e)
 			{
-				this.SetError(sSessionID,"ModifyProtocol",e.Message.ToString());
+				this.SetError(sSessionID,"ModifyProtocol",e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
 			}
@@ -818,13 +818,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				if(se.Number==SQLErrorCodes.UNIQUE)
 					this.SetError(sSessionID,"AppendProtocol","不能输入重复的协议编码和协议名");
 				else
-					this.SetError(sSessionID,"AppendProtocol",se.Message.ToString());
+					this.SetError(sSessionID,"AppendProtocol",se.Message);
 				__log.WriteDebug(se.StackTrace+se.Message);
 				return -1;
 			}
 			catch(System.Exception e)
 			{
-				this.SetError(sSessionID,"AppendProtocol",e.Message.ToString());
+				this.SetError(sSessionID,"AppendProtocol",e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return -1;
 			}

@@ -105,7 +105,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch(Exception er)
 			{
-                SetError(sSessionID, "DeleteMsgTypeAndAppTagRelationForIB", er.Message.ToString());
+                SetError(sSessionID, "DeleteMsgTypeAndAppTagRelationForIB", er.Message);
 				__log.WriteDebug(er.StackTrace + er.Message);
                 return false;
 			}
@@ -164,7 +164,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    SetError(sSessionID, "AppendMsgTypeAndAppTagRelationForIB", e.Message.ToString());
+                    SetError(sSessionID, "AppendMsgTypeAndAppTagRelationForIB", e.Message);
                 }
 				__log.WriteDebug(e.StackTrace + e.Message);
                 return false;
@@ -172,7 +172,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			catch(Exception er)
 			{
                 if (IsExternalDBConnection) throw er;
-				SetError(sSessionID, "AppendMsgTypeAndAppTagRelationForIB", er.Message.ToString());
+				SetError(sSessionID, "AppendMsgTypeAndAppTagRelationForIB", er.Message);
 				__log.WriteDebug(er.StackTrace + er.Message);
 				return false;
 			}
@@ -389,14 +389,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					SetError(sSessionID, "ModifyAppEndPointForIB", e.Message.ToString());
+					SetError(sSessionID, "ModifyAppEndPointForIB", e.Message);
 				}
 				__log.WriteDebug(e.StackTrace + e.Message);
 				return false;
 			}
 			catch(Exception er)
 			{
-				SetError(sSessionID, "ModifyAppEndPointForIB", er.Message.ToString());
+				SetError(sSessionID, "ModifyAppEndPointForIB", er.Message);
 				__log.WriteDebug(er.StackTrace + er.Message);
 				return false;
 			}
@@ -460,14 +460,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					SetError(sSessionID, "AppendAppEndPointForIB", e.Message.ToString());
+					SetError(sSessionID, "AppendAppEndPointForIB", e.Message);
 				}
 				__log.WriteDebug(e.StackTrace + e.Message);
 				return false;
 			}
 			catch(Exception er)
 			{
-				SetError(sSessionID, "AppendAppEndPointForIB", er.Message.ToString());
+				SetError(sSessionID, "AppendAppEndPointForIB", er.Message);
 				__log.WriteDebug(er.StackTrace + er.Message);
 				return false;
 			}
@@ -513,13 +513,13 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch(SqlException e)
 			{
-				SetError(sSessionID, "DeleteAppEndPointForIB", e.Message.ToString());
+				SetError(sSessionID, "DeleteAppEndPointForIB", e.Message);
 				__log.WriteDebug(e.StackTrace + e.Message);
 				return false;
 			}
             catch (Exception er)
             {
-                SetError(sSessionID, "DeleteAppEndPointForIB", er.Message.ToString());
+                SetError(sSessionID, "DeleteAppEndPointForIB", er.Message);
 				__log.WriteDebug(er.StackTrace + er.Message);
 				return false;
 			}
@@ -709,7 +709,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					SetError(sSessionID, "AppendMsgChannelForIB", e.Message.ToString());
+					SetError(sSessionID, "AppendMsgChannelForIB", e.Message);
 				}
 				__log.WriteDebug(e.StackTrace + e.Message);
 				return false;
@@ -718,7 +718,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			{
 				if(IsExternalDBConnection) throw er;
 
-				SetError(sSessionID, "AppendMsgChannelForIB", er.Message.ToString());
+				SetError(sSessionID, "AppendMsgChannelForIB", er.Message);
 				__log.WriteDebug(er.StackTrace + er.Message);
 				return false;
 			}
@@ -865,14 +865,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					SetError(sSessionID, "ModifyMsgChannelForIB", e.Message.ToString());
+					SetError(sSessionID, "ModifyMsgChannelForIB", e.Message);
 				}
 				__log.WriteDebug(e.StackTrace + e.Message);
 				return false;
 			}
 			catch(Exception er)
 			{
-				SetError(sSessionID, "ModifyMsgChannelForIB", er.Message.ToString());
+				SetError(sSessionID, "ModifyMsgChannelForIB", er.Message);
 				__log.WriteDebug(er.StackTrace + er.Message);
 				return false;
 			}
@@ -944,14 +944,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					SetError(sSessionID, "DeleteMsgChannelForIB", e.Message.ToString());
+					SetError(sSessionID, "DeleteMsgChannelForIB", e.Message);
 				}
 				__log.WriteDebug(e.StackTrace + e.Message);
 				return bRet;
 			}
 			catch(Exception er)
 			{
-				SetError(sSessionID, "DeleteMsgChannelForIB", er.Message.ToString());
+				SetError(sSessionID, "DeleteMsgChannelForIB", er.Message);
 				__log.WriteDebug(er.StackTrace + er.Message);
 				return false;
 			}
@@ -1036,7 +1036,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					SetError(sSessionID, "DeleteMsgChannelForIBInTransaction", e.Message.ToString());
+					SetError(sSessionID, "DeleteMsgChannelForIBInTransaction", e.Message);
 				}
 				__log.WriteDebug(e.StackTrace + e.Message);
 				return bRet;
@@ -1044,7 +1044,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			catch(Exception er)
 			{
                 if (IsExternalDBConnection) throw er;
-				SetError(sSessionID, "DeleteMsgChannelForIBInTransaction", er.Message.ToString());
+				SetError(sSessionID, "DeleteMsgChannelForIBInTransaction", er.Message);
 				__log.WriteDebug(er.StackTrace + er.Message);
 				return false;
 			}
@@ -1091,7 +1091,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch(Exception er)
 			{
-				SetError(sSessionID, "EnabledMsgChannelForIB", er.Message.ToString());
+				SetError(sSessionID, "EnabledMsgChannelForIB", er.Message);
 				__log.WriteDebug(er.StackTrace + er.Message);
 				return false;
 			}

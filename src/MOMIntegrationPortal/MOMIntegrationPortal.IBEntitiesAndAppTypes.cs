@@ -61,14 +61,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    base.SetError(sSessionID, "AppendExceptionChannelTemplate", ee.Message.ToString());
+                    base.SetError(sSessionID, "AppendExceptionChannelTemplate", ee.Message);
                 }
                 __log.WriteDebug(ee.StackTrace + ee.Message);
                 return false;
             }
             catch (Exception ee)
             {
-                base.SetError(sSessionID, "AppendExceptionChannelTemplate", ee.Message.ToString());
+                base.SetError(sSessionID, "AppendExceptionChannelTemplate", ee.Message);
                 __log.WriteDebug(ee.StackTrace + ee.Message);
                 return false;
             }
@@ -222,14 +222,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    base.SetError(sSessionID, "ModifyIBEntity", ee.Message.ToString());
+                    base.SetError(sSessionID, "ModifyIBEntity", ee.Message);
                 }
                 __log.WriteDebug(ee.StackTrace + ee.Message);
                 return false;
             }
             catch (Exception ee)
             {
-                base.SetError(sSessionID, "ModifyIBEntity", ee.Message.ToString());
+                base.SetError(sSessionID, "ModifyIBEntity", ee.Message);
                 __log.WriteDebug(ee.StackTrace + ee.Message);
                 return false;
             }
@@ -307,7 +307,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    base.SetError(sSessionID, "DeleteIBEntity", ee.Message.ToString());
+                    base.SetError(sSessionID, "DeleteIBEntity", ee.Message);
                 }
                 __log.WriteDebug(ee.StackTrace + ee.Message);
 
@@ -324,7 +324,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                     catch { }
                 }
 
-                base.SetError(sSessionID, "DeleteIBEntity", ee.Message.ToString());
+                base.SetError(sSessionID, "DeleteIBEntity", ee.Message);
                 __log.WriteDebug(ee.StackTrace + ee.Message);
                 return false;
             }
@@ -429,14 +429,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    base.SetError(sSessionID, "AppendIBEntity", ee.Message.ToString());
+                    base.SetError(sSessionID, "AppendIBEntity", ee.Message);
                 }
                 __log.WriteDebug(ee.StackTrace + ee.Message);
                 return -1;
             }
             catch (Exception ee)
             {
-                base.SetError(sSessionID, "AppendIBEntity", ee.Message.ToString());
+                base.SetError(sSessionID, "AppendIBEntity", ee.Message);
                 __log.WriteDebug(ee.StackTrace + ee.Message);
                 return -1;
             }
@@ -679,14 +679,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    base.SetError(sSessionID, "ModifyAppTypeForIB", ee.Message.ToString());
+                    base.SetError(sSessionID, "ModifyAppTypeForIB", ee.Message);
                 }
                 __log.WriteDebug(ee.StackTrace + ee.Message);
                 return false;
             }
             catch (Exception ee)
             {
-                base.SetError(sSessionID, "ModifyAppTypeForIB", ee.Message.ToString());
+                base.SetError(sSessionID, "ModifyAppTypeForIB", ee.Message);
                 __log.WriteDebug(ee.StackTrace + ee.Message);
                 return false;
             }
@@ -743,14 +743,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    base.SetError(sSessionID, "DeleteAppTypeForIB", ee.Message.ToString());
+                    base.SetError(sSessionID, "DeleteAppTypeForIB", ee.Message);
                 }
                 __log.WriteDebug(ee.StackTrace + ee.Message);
                 return false;
             }
             catch (Exception ee)
             {
-                base.SetError(sSessionID, "DeleteAppTypeForIB", ee.Message.ToString());
+                base.SetError(sSessionID, "DeleteAppTypeForIB", ee.Message);
                 __log.WriteDebug(ee.StackTrace + ee.Message);
                 return false;
             }
@@ -823,14 +823,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    base.SetError(sSessionID, "AppendAppTypeForIB", ee.Message.ToString());
+                    base.SetError(sSessionID, "AppendAppTypeForIB", ee.Message);
                 }
                 __log.WriteDebug(ee.StackTrace + ee.Message);
                 return -1;
             }
             catch (Exception ee)
             {
-                base.SetError(sSessionID, "AppendAppTypeForIB", ee.Message.ToString());
+                base.SetError(sSessionID, "AppendAppTypeForIB", ee.Message);
                 __log.WriteDebug(ee.StackTrace + ee.Message);
                 return -1;
             }
@@ -908,14 +908,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                 }
                 else
                 {
-                    base.SetError(sSessionID, "AppendSubAppTypeForIB", ee.Message.ToString());
+                    base.SetError(sSessionID, "AppendSubAppTypeForIB", ee.Message);
                 }
                 __log.WriteDebug(ee.StackTrace + ee.Message);
                 return -1;
             }
             catch (Exception ee)
             {
-                base.SetError(sSessionID, "AppendSubAppTypeForIB", ee.Message.ToString());
+                base.SetError(sSessionID, "AppendSubAppTypeForIB", ee.Message);
                 __log.WriteDebug(ee.StackTrace + ee.Message);
                 return -1;
             }

@@ -86,7 +86,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch(Exception e)
 			{
-				SetError(sSessionID , "ModifyMsgSchemaForIB" , e.Message.ToString());
+				SetError(sSessionID , "ModifyMsgSchemaForIB" , e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
 			}
@@ -239,14 +239,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					SetError(sSessionID , "ModifyMsgTypeForIB" , sqle.Message.ToString());
+					SetError(sSessionID , "ModifyMsgTypeForIB" , sqle.Message);
 				}
 				__log.WriteDebug(sqle.StackTrace+sqle.Message);
 				return false;
 			}
 			catch(Exception e)
 			{
-				SetError(sSessionID , "ModifyMsgTypeForIB" , e.Message.ToString());
+				SetError(sSessionID , "ModifyMsgTypeForIB" , e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
 			}
@@ -288,14 +288,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					SetError(sSessionID , "DeleteMsgTypeForIB" , sqle.Message.ToString());
+					SetError(sSessionID , "DeleteMsgTypeForIB" , sqle.Message);
 				}
 				__log.WriteDebug(sqle.StackTrace + sqle.Message);
 				return false;
 			}
 			catch(Exception e)
 			{
-				SetError(sSessionID , "DeleteMsgTypeForIB" , e.Message.ToString());
+				SetError(sSessionID , "DeleteMsgTypeForIB" , e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
 			}
@@ -343,7 +343,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch(Exception e)
 			{
-				SetError(sSessionID , "DeleteMsgFilterForMsgTypeForIB" , e.Message.ToString());
+				SetError(sSessionID , "DeleteMsgFilterForMsgTypeForIB" , e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
 			}
@@ -380,7 +380,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch(Exception e)
 			{
-				SetError(sSessionID , "DeleteMsgFilterForIB" , e.Message.ToString());
+				SetError(sSessionID , "DeleteMsgFilterForIB" , e.Message);
 				__log.WriteDebug(e.StackTrace+e.Message);
 				return false;
 			}
@@ -523,7 +523,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					SetError(sSessionID , "AppendMsgTypeForIB" , sqlErr.Message.ToString());
+					SetError(sSessionID , "AppendMsgTypeForIB" , sqlErr.Message);
 				}
 				__log.WriteDebug(sqlErr.StackTrace + sqlErr.Message);
 				return -1;
@@ -532,7 +532,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			{
                 if(IsExternalDBConnection) throw e;
 
-				SetError(sSessionID , "AppendMsgTypeForIB" , e.Message.ToString());
+				SetError(sSessionID , "AppendMsgTypeForIB" , e.Message);
 				__log.WriteDebug(e.StackTrace + e.Message);
 				return -1;
 			}
@@ -716,14 +716,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					SetError(sSessionID , "ModifyAppTagForIB" , sqle.Message.ToString());
+					SetError(sSessionID , "ModifyAppTagForIB" , sqle.Message);
 				}
 				__log.WriteDebug(sqle.StackTrace + sqle.Message);
 				return false;
 			}
 			catch (Exception e)
 			{
-				SetError(sSessionID , "ModifyAppTagForIB" , e.Message.ToString());
+				SetError(sSessionID , "ModifyAppTagForIB" , e.Message);
 				__log.WriteDebug(e.StackTrace + e.Message);
 				return false;
 			}
@@ -775,7 +775,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					SetError(sSessionID , "DeleteAppTagForIB" , sqle.Message.ToString());
+					SetError(sSessionID , "DeleteAppTagForIB" , sqle.Message);
 				}
 				__log.WriteDebug(sqle.StackTrace + sqle.Message);
 				if(trans!=null)
@@ -784,7 +784,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch (Exception e)
 			{
-				SetError(sSessionID , "DeleteAppTagForIB" , e.Message.ToString());
+				SetError(sSessionID , "DeleteAppTagForIB" , e.Message);
 				__log.WriteDebug(e.StackTrace + e.Message);
 				if(trans!=null)
 					trans.Rollback();
@@ -852,14 +852,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					SetError(sSessionID , "AppendAppTagForIB" , sqle.Message.ToString());
+					SetError(sSessionID , "AppendAppTagForIB" , sqle.Message);
 				}
 				__log.WriteDebug(sqle.StackTrace + sqle.Message);
 				return -1;
 			}
 			catch (Exception e)
 			{
-				SetError(sSessionID , "AppendAppTagForIB" , e.Message.ToString());
+				SetError(sSessionID , "AppendAppTagForIB" , e.Message);
 				__log.WriteDebug(e.StackTrace + e.Message);
 				return -1;
 			}

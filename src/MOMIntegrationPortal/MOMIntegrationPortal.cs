@@ -138,7 +138,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch(Exception ex)
 			{
-				base.SetError(sSessionID,"UpdataMOMSrvConfiguration",ex.Message.ToString());
+				base.SetError(sSessionID,"UpdataMOMSrvConfiguration",ex.Message);
 				__log.WriteDebug(ex.StackTrace+ex.Message);
 				return false;
 			}
@@ -155,7 +155,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch(Exception ex)
 			{
-				base.SetError(sSessionID,"GetMOMSrvConfiguration",ex.Message.ToString());
+				base.SetError(sSessionID,"GetMOMSrvConfiguration",ex.Message);
 				__log.WriteDebug(ex.StackTrace+ex.Message);
 				return null;
 			}
@@ -270,14 +270,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					base.SetError(sSessionID,"ModifyMsgType",sqlEx.Message.ToString());
+					base.SetError(sSessionID,"ModifyMsgType",sqlEx.Message);
 				}				
 				__log.WriteDebug(sqlEx.StackTrace+sqlEx.Message);
 				return false;
 			}
 			catch(Exception ex)
 			{
-				base.SetError(sSessionID,"ModifyMsgType",ex.Message.ToString());
+				base.SetError(sSessionID,"ModifyMsgType",ex.Message);
 				__log.WriteDebug(ex.StackTrace+ex.Message);
 				return false;
 			}
@@ -321,14 +321,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					base.SetError(sSessionID,"DeleteMsgType",sqlEx.Message.ToString());
+					base.SetError(sSessionID,"DeleteMsgType",sqlEx.Message);
 				}				
 				__log.WriteDebug(sqlEx.StackTrace+sqlEx.Message);
 				return false;
 			}
 			catch(Exception ex)
 			{
-				base.SetError(sSessionID,"DeleteMsgType",ex.Message.ToString());
+				base.SetError(sSessionID,"DeleteMsgType",ex.Message);
 				__log.WriteDebug(ex.StackTrace+ex.Message);
 				return false;
 			}
@@ -378,7 +378,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch(Exception ex)
 			{
-				base.SetError(sSessionID,"DeleteMsgFilterForMsgType",ex.Message.ToString());
+				base.SetError(sSessionID,"DeleteMsgFilterForMsgType",ex.Message);
 				__log.WriteDebug(ex.StackTrace+ex.Message);
 				return false;
 			}
@@ -424,14 +424,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					base.SetError(sSessionID,"DeleteAppSystem",sqlEx.Message.ToString());
+					base.SetError(sSessionID,"DeleteAppSystem",sqlEx.Message);
 				}				
 				__log.WriteDebug(sqlEx.StackTrace+sqlEx.Message);
 				return false;
 			}
 			catch(Exception ex)
 			{
-				base.SetError(sSessionID,"DeleteAppSystem",ex.Message.ToString());
+				base.SetError(sSessionID,"DeleteAppSystem",ex.Message);
 				__log.WriteDebug(ex.StackTrace+ex.Message);
 				return false;
 			}
@@ -521,14 +521,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					base.SetError(sSessionID,"ModifyAppType",sqlEx.Message.ToString());
+					base.SetError(sSessionID,"ModifyAppType",sqlEx.Message);
 				}				
 				__log.WriteDebug(sqlEx.StackTrace+sqlEx.Message);
 				return false;
 			}
 			catch(Exception ex)
 			{
-				base.SetError(sSessionID,"ModifyAppType",ex.Message.ToString());
+				base.SetError(sSessionID,"ModifyAppType",ex.Message);
 				__log.WriteDebug(ex.StackTrace+ex.Message);
 				return false;
 			}
@@ -585,14 +585,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					base.SetError(sSessionID,"AppendAppTag",sqlEx.Message.ToString());
+					base.SetError(sSessionID,"AppendAppTag",sqlEx.Message);
 				}				
 				__log.WriteDebug(sqlEx.StackTrace+sqlEx.Message);
 				return -1;
 			}
 			catch(Exception ex)
 			{
-				base.SetError(sSessionID,"AppendAppTag",ex.Message.ToString());
+				base.SetError(sSessionID,"AppendAppTag",ex.Message);
 				__log.WriteDebug(ex.StackTrace+ex.Message);
 				return -1;
 			}
@@ -679,14 +679,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					base.SetError(sSessionID,"ModifyAppTag",sqlEx.Message.ToString());
+					base.SetError(sSessionID,"ModifyAppTag",sqlEx.Message);
 				}				
 				__log.WriteDebug(sqlEx.StackTrace+sqlEx.Message);
 				return false;
 			}
 			catch(Exception ex)
 			{
-				base.SetError(sSessionID,"ModifyAppTag",ex.Message.ToString());
+				base.SetError(sSessionID,"ModifyAppTag",ex.Message);
 				__log.WriteDebug(ex.StackTrace+ex.Message);
 				return false;
 			}
@@ -730,14 +730,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 				}
 				else
 				{
-					base.SetError(sSessionID,"AppendMsgTypeAndAppTagRelation",sqlEx.Message.ToString());
+					base.SetError(sSessionID,"AppendMsgTypeAndAppTagRelation",sqlEx.Message);
 				}				
 				__log.WriteDebug(sqlEx.StackTrace+sqlEx.Message);
 				return false;
 			}
 			catch(Exception ex)
 			{
-				base.SetError(sSessionID,"AppendMsgTypeAndAppTagRelation",ex.Message.ToString());
+				base.SetError(sSessionID,"AppendMsgTypeAndAppTagRelation",ex.Message);
 				__log.WriteDebug(ex.StackTrace+ex.Message);
 				return false;
 			}
@@ -947,7 +947,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			}
 			catch(Exception ex)
 			{
-				base.SetError(sSessionID,"DeleteMsgTypeAndAppTagRelation",ex.Message.ToString());
+				base.SetError(sSessionID,"DeleteMsgTypeAndAppTagRelation",ex.Message);
 				__log.WriteDebug(ex.StackTrace+ex.Message);
 				return false;
 			}
