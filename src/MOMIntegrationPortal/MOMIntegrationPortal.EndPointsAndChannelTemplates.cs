@@ -639,6 +639,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                     int iCount = (int)dt.Rows[0][0];
                     if (iCount > 0)
                     {
+                        SetError(sSessionID, "CheckUnique", "不能添加重复的通道");
                         return false;
                     }
                 }
@@ -646,6 +647,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             catch (Exception e)
             {
+                SetError(sSessionID, "CheckUnique", e.Message);
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return false;
             }
@@ -720,7 +722,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             if (!CheckUnique(iOriginAppSys, iOriginAppType, iOriginAppTag, iOriginMsgType,
                     iTargetAppSys, iTargetAppType, iTargetAppTag, iTargetMsgType, sSessionID))
             {
-                SetError(sSessionID, "AppendMsgChannelTemplate", "不能添加重复的通道");
+                SetError(sSessionID, "AppendMsgChannelTemplate", GetError(sSessionID, "CheckUnique"));
                 return false;
             }
 
@@ -976,6 +978,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
                     int iCount = (int)dt.Rows[0][0];
                     if (iCount > 0)
                     {
+                        SetError(sSessionID, "CheckUniqueForExceptionChannel", "不能添加重复的通道");
                         return false;
                     }
                 }
@@ -983,6 +986,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             }
             catch (Exception e)
             {
+                SetError(sSessionID, "CheckUniqueForExceptionChannel", e.Message);
                 __log.WriteDebug(e.StackTrace + e.Message);
                 return false;
             }

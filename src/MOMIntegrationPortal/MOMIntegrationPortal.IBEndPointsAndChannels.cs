@@ -918,7 +918,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 						return true;
 					}
 				}
-				catch
+				catch(Exception ex)
 				{
 					sSQL = "UPDATE IB_MsgChannel SET IsTemplate=1 WHERE ID='" + EscapeSqlLiteral(sMsgChannelID) + "'";
                     int iRet = dbUtility.ExecuteNonQueryAndCloseConnection(sSQL);
@@ -927,6 +927,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 						SetError(sSessionID, "DeleteMsgChannelForIB", "没有该记录");
 						return true;
 					}
+					SetError(sSessionID, "DeleteMsgChannelForIB", ex is SqlException && ((SqlException)ex).Number == SQLErrorCodes.FOREIGN_KEY ? "请先删除相关的通道任务" : ex.Message);
 					return false;
 				}
 				return true;
@@ -1001,7 +1002,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 						return true;
 					}
 				}
-				catch
+				catch(Exception ex)
 				{
 					sSQL = "USE QUABETIA;UPDATE IB_MsgChannel SET IsTemplate=1 WHERE ID='" + EscapeSqlLiteral(sMsgChannelID) + "'";
                     SqlCommand cmdUpdate = new SqlCommand(sSQL, conn);
@@ -1017,6 +1018,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 						SetError(sSessionID, "DeleteMsgChannelForIBInTransaction", "没有该记录");
 						return true;
 					}
+					SetError(sSessionID, "DeleteMsgChannelForIBInTransaction", ex is SqlException && ((SqlException)ex).Number == SQLErrorCodes.FOREIGN_KEY ? "请先删除相关的通道任务" : ex.Message);
 					return false;
 				}
 				return true;

@@ -39,7 +39,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
             //检查已经存在于系统中的ID
             if (!CheckUniqueForExceptionChannel(iOriginAppSys, iOriginAppType, iOriginAppTag, iOriginMsgType, sSessionID))
             {
-                base.SetError(sSessionID, "AppendExceptionChannelTemplate", "不能添加重复的通道");
+                base.SetError(sSessionID, "AppendExceptionChannelTemplate", base.GetError(sSessionID, "CheckUniqueForExceptionChannel"));
                 return false;
             }
             #endregion

@@ -430,12 +430,14 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal
 			{
 				String sSQL = "";
 				sSQL = string.Format("USE QUABETIA;DELETE FROM IB_MsgType WHERE MsgType=@MsgType AND AppTypeID={0}", iAppTypeID);
-				SqlConnection conDelete = new SqlConnection(__sDbConStr);
-				SqlCommand cmdDelete = new SqlCommand(sSQL, conDelete);
-				cmdDelete.Parameters.AddWithValue("@MsgType", sMsgType);
-				conDelete.Open();
-				cmdDelete.ExecuteNonQuery();
-				conDelete.Close();
+				using(SqlConnection conDelete = new SqlConnection(__sDbConStr))
+				{
+					SqlCommand cmdDelete = new SqlCommand(sSQL, conDelete);
+					cmdDelete.Parameters.AddWithValue("@MsgType", sMsgType);
+					conDelete.Open();
+					cmdDelete.ExecuteNonQuery();
+					conDelete.Close();
+				}
 				if(iMsgFilterID<=0)
 				{
 					sSQL = string.Format("USE QUABETIA;INSERT INTO IB_MsgType(MsgType,FriendName,AppTypeID,MsgTypeCategoryID,Description,Customize) VALUES(@MsgType,@FriendName,{0},{1},@Des,{2});SELECT @@identity"

@@ -60,6 +60,7 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal.Tests
 			Assert.True(p.ExecuteNonQuery("INSERT INTO IB_PubMsg(ID,MsgChannelID,MsgXml) VALUES('" + msg + "','" + id + "','<Order xmlns=\"urn:u8:so\"><No>1</No></Order>')", s));
 			Assert.Equal("<Order xmlns=\"urn:u8:so\"><No>1</No></Order>", p.GetPubMsgContent(msg, s));
 			Assert.False(p.DeleteMsgChannelForIB(id, s));
+			Assert.Equal("请先删除相关的通道任务", Err("DeleteMsgChannelForIB"));
 			Assert.Equal(true, Channel(id)["IsTemplate"]);
 			Assert.True(p.CleanInvalidMessages(s));
 			Assert.Equal("", p.GetPubMsgContent(msg, s));
@@ -100,6 +101,9 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal.Tests
 			string again = Code("SUB");
 			Assert.Equal(again, Subscribe(again, o, t, target, ""));
 			Assert.Null(p.GetMsgChannelForIB(id, s));
+			p.ExecuteNonQuery("INSERT INTO IB_PubMsg(ID,MsgChannelID,MsgXml) VALUES('" + Code("MSG") + "','" + again + "','<a/>')", s);
+			Assert.Equal(again, Subscribe(Code("SUB"), o, t, target, ""));
+			Assert.Equal("请先删除相关的通道任务", Err("DeleteMsgChannelForIBInTransaction"));
 		}
 
 		[Fact]

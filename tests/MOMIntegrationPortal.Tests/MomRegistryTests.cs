@@ -228,6 +228,24 @@ namespace SelsaRo.AIF.MOM.MOMIntegrationPortal.Tests
 		}
 
 		[Fact]
+		public void ChannelTemplatesReportAnUnreachableDatabaseAsSuch()
+		{
+			System.IO.File.WriteAllText(PortalFixture.SettingsFile, System.IO.File.ReadAllText(PortalFixture.SettingsFile).Replace(Fixture.ConnectionString, "Data Source=127.0.0.1,1;Initial Catalog=QUABETIA;User ID=sa;Password=mom;Connect Timeout=1;"));
+			try
+			{
+				var portal = new MOMIntegrationPortal();
+				Assert.False(portal.AppendMsgChannelTemplate(Code("CT"), Code("模板"), 1, 2, 3, 4, 5, 6, 7, 8, true, false, -1, "", "", null, null, "", s));
+				Assert.StartsWith("Snix_Connect", portal.GetError(s, "AppendMsgChannelTemplate"));
+				Assert.False(portal.AppendExceptionChannelTemplate(Code("XT"), Code("异常"), 11, 12, 13, 14, "EP", "", s));
+				Assert.StartsWith("Snix_Connect", portal.GetError(s, "AppendExceptionChannelTemplate"));
+			}
+			finally
+			{
+				Fixture.WriteSettings();
+			}
+		}
+
+		[Fact]
 		public void ChannelProcessorTypesAndProcessors()
 		{
 			string typeName = Code("PT");
