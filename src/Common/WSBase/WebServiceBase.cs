@@ -88,7 +88,8 @@ namespace SelsaRo.AIF.MOM.Common.WSBase
 		[WebMethod]
 		public string GetError(string sSessionID, string sMethodName)
 		{
-			return (string)GetSessionErrors(sSessionID)[sMethodName];
+			Hashtable htErrors = (Hashtable)__htSessions[sSessionID == null ? "" : sSessionID];
+			return htErrors == null ? null : (string)htErrors[sMethodName];
 		}
 
 		/// <summary>
